@@ -1,0 +1,6 @@
+public enum HyperLapSessionMode
+{
+    Auto,
+    Practice,
+    Race
+}

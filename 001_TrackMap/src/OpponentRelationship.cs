@@ -1,0 +1,12 @@
+public enum OpponentRelationship
+{
+    Unknown,
+    SameClassForPositionAhead,
+    SameClassForPositionBehind,
+    SameClassLapAhead,
+    SameClassLapBehind,
+    FasterClassAhead,
+    FasterClassBehind,
+    SlowerClassAhead,
+    SlowerClassBehind
+}

@@ -1,0 +1,7 @@
+public enum RadioCategory
+{
+    Traffic,
+    Telemetry,
+    Sectors,
+    Strategy
+}

@@ -1,0 +1,6 @@
+public enum RadioUrgency
+{
+    Low,
+    Medium,
+    Critical
+}

@@ -1,0 +1,45 @@
+// The scenes of the app, composed in code: what Unity's scene files would hold. This is the one
+// place that says which components each scene has; the player and the tests load them by name.
+using System;
+using System.IO;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UIElements;
+
+namespace UnityPlayer
+{
+    public static class Scenes
+    {
+        public static void RegisterAll()
+        {
+            SceneManager.RegisterSceneBuilder("Splash", BuildSplash);
+            SceneManager.RegisterSceneBuilder("LicenseScene", BuildLicenseScene);
+        }
+
+        private static void BuildSplash()
+        {
+            var splash = new GameObject("SplashScreen").AddComponent<SplashScreenController>();
+            Inspect(splash, "hyperLapLogo", PlaceholderLogo());
+        }
+
+        private static void BuildLicenseScene()
+        {
+            var ui = new GameObject("LicenseUI");
+            ui.AddComponent<UIDocument>().visualTreeAsset = View("License.uxml");
+            Inspect(ui.AddComponent<LicenseUIController>(), "hyperLapLogo", PlaceholderLogo());
+        }
+
+        private static VisualTreeAsset View(string file) =>
+            VisualTreeAsset.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UI", file));
+
+        /// <summary>Missing art: a blank logo.</summary>
+        private static Sprite PlaceholderLogo() => Sprite.Create(new Texture2D(512, 512), new Rect(0f, 0f, 512f, 512f), new Vector2(0.5f, 0.5f));
+
+        /// <summary>Sets a serialized field, as the scene file's inspector value would.</summary>
+        private static void Inspect(object component, string field, object value)
+        {
+            component.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(component, value);
+        }
+    }
+}
