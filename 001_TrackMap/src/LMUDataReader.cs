@@ -373,6 +373,24 @@ public class LMUDataReader : MonoBehaviour
     /// <summary>
     /// Flattened VehicleScoringInfoV01 data used by the Hyper Lap AI.
     /// </summary>
+    /// <summary>
+    /// Values of LatestScoring.mGamePhase.
+    /// </summary>
+    public enum GamePhase : byte
+    {
+        BeforeSession = 0,
+        Reconnaissance = 1,
+        GridWalk = 2,
+        FormationLap = 3,
+        StartingLights = 4,
+        GreenFlag = 5,
+        FullCourseYellow = 6,
+        SessionStopped = 7,
+        SessionOver = 8,
+        Paused = 9,
+        SessionCompleted = SessionOver
+    }
+
     [Serializable]
     public struct VehicleVibeDataFlat
     {

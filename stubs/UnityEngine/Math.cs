@@ -53,6 +53,15 @@ namespace UnityEngine
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 one => new Vector3(1f, 1f, 1f);
 
+        public float sqrMagnitude => x * x + y * y + z * z;
+
+        public void Normalize()
+        {
+            float length = (float)Math.Sqrt(sqrMagnitude);
+            if (length > 1e-5f) { x /= length; y /= length; z /= length; }
+            else { x = y = z = 0f; }
+        }
+
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);

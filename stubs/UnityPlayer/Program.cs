@@ -1,5 +1,6 @@
 // Stand-in for the Unity player: registers the scenes (Scenes.cs), loads Splash and runs 60 frames a
-// second until Application.Quit. Typed commands on standard input drive the headless UI
+// second until Application.Quit. With --replay FILE the simulator stand-in plays FILE into its
+// shared-memory maps. Typed commands on standard input drive the headless UI
 // (Commands.cs).
 using System;
 using System.Collections.Concurrent;
@@ -16,6 +17,9 @@ namespace UnityPlayer
 
         public static int Main(string[] args)
         {
+            int replayArg = Array.IndexOf(args, "--replay");
+            Simulator.Replay replay = replayArg >= 0 && replayArg + 1 < args.Length ? new Simulator.Replay(args[replayArg + 1]) : null;
+
             var commands = new BlockingCollection<string>();
             var reader = new Thread(() =>
             {
@@ -33,11 +37,13 @@ namespace UnityPlayer
             while (!Engine.QuitRequested)
             {
                 while (commands.TryTake(out string command)) Commands.Run(command);
+                replay?.Update(Time.realtimeSinceStartup);
                 Engine.Step(FrameSeconds);
                 frame++;
                 int wait = (int)(frame * FrameSeconds * 1000 - clock.ElapsedMilliseconds);
                 if (wait > 0) Thread.Sleep(wait);
             }
+            replay?.Dispose();
             Console.Out.Flush();
             return 0;
         }

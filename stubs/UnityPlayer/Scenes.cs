@@ -15,6 +15,7 @@ namespace UnityPlayer
         {
             SceneManager.RegisterSceneBuilder("Splash", BuildSplash);
             SceneManager.RegisterSceneBuilder("LicenseScene", BuildLicenseScene);
+            SceneManager.RegisterSceneBuilder("Dashboard", BuildDashboard);
         }
 
         private static void BuildSplash()
@@ -28,6 +29,21 @@ namespace UnityPlayer
             var ui = new GameObject("LicenseUI");
             ui.AddComponent<UIDocument>().visualTreeAsset = View("License.uxml");
             Inspect(ui.AddComponent<LicenseUIController>(), "hyperLapLogo", PlaceholderLogo());
+        }
+
+        /// <summary>The app behind the licence gate: telemetry, the race engineer and the screens.</summary>
+        private static void BuildDashboard()
+        {
+            var systems = new GameObject("HyperLap");
+            systems.AddComponent<HyperLapManager>();
+            systems.AddComponent<LMUDataReader>();
+            systems.AddComponent<SessionModeController>();
+            systems.AddComponent<RadioPriorityManager>();
+            systems.AddComponent<RaceContextController>();
+            systems.AddComponent<FuelStrategyTracker>();
+            systems.AddComponent<RaceRadioEvents>();
+            systems.AddComponent<RaceBattleRadioController>();
+            systems.AddComponent<OpponentPaceRadioController>();
         }
 
         private static VisualTreeAsset View(string file) =>

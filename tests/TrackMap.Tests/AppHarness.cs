@@ -25,6 +25,8 @@ namespace TrackMap.Tests
 
         public readonly string DataPath;
         public readonly List<string> Log = new List<string>();
+        private Simulator.Replay replay;
+        private float replayStart;
 
         public AppHarness(string hostMap = null)
         {
@@ -40,9 +42,35 @@ namespace TrackMap.Tests
 
         public void Load(string scene) => SceneManager.LoadScene(scene);
 
+        /// <summary>Starts the simulator stand-in on a recording (header row first).</summary>
+        public void Replay(params string[] recording)
+        {
+            replay = new Simulator.Replay(recording);
+            replayStart = Time.realtimeSinceStartup;
+            replay.Update(0);
+        }
+
         public void Frames(int count)
         {
-            for (int i = 0; i < count; i++) Engine.Step(Frame);
+            for (int i = 0; i < count; i++) Step();
+        }
+
+        /// <summary>Steps frames until the replay time reaches the given second.</summary>
+        public void RunTo(double seconds)
+        {
+            while (Time.realtimeSinceStartup - replayStart < seconds) Step();
+        }
+
+        /// <summary>The [Radio] lines the engineer said, in order.</summary>
+        public List<string> Radio
+        {
+            get { lock (Log) return Log.Where(l => l.StartsWith("[Radio] ")).Select(l => l.Substring(8)).ToList(); }
+        }
+
+        private void Step()
+        {
+            replay?.Update(Time.realtimeSinceStartup - replayStart);
+            Engine.Step(Frame);
         }
 
         /// <summary>Steps frames until the condition holds; web answers arrive in real time.</summary>
@@ -52,7 +80,7 @@ namespace TrackMap.Tests
             while (!condition())
             {
                 Assert.True(DateTime.UtcNow < end, "condition not met in time");
-                Engine.Step(Frame);
+                Step();
                 Thread.Sleep(1);
             }
         }
@@ -76,6 +104,7 @@ namespace TrackMap.Tests
         {
             Application.logMessageReceived -= OnLog;
             Engine.Reset();
+            replay?.Dispose();
             Environment.SetEnvironmentVariable("UNITY_HOST_MAP", null);
             try { Directory.Delete(DataPath, true); } catch (IOException) { }
         }

@@ -1,0 +1,72 @@
+// Stand-in for the Unity engine's legacy Input: a keyboard whose keys the player's `key` command
+// or a test presses through Devices (this stand-in's own surface). A press is down for one frame.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public static class Input
+    {
+        internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
+        internal static readonly HashSet<KeyCode> downThisFrame = new HashSet<KeyCode>();
+        internal static readonly HashSet<KeyCode> upThisFrame = new HashSet<KeyCode>();
+
+        public static bool anyKeyDown => downThisFrame.Count > 0;
+        public static bool GetKey(KeyCode key) => held.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => downThisFrame.Contains(key);
+        public static bool GetKeyUp(KeyCode key) => upThisFrame.Contains(key);
+    }
+
+    /// <summary>Key presses injected from outside; they take effect at the start of the next frame.</summary>
+    public static class Devices
+    {
+        private static readonly List<(KeyCode key, bool down)> queued = new List<(KeyCode, bool)>();
+        private static readonly List<KeyCode> releaseNextFrame = new List<KeyCode>();
+
+        static Devices()
+        {
+            Engine.FrameStart += Apply;
+        }
+
+        /// <summary>Down on the next frame, up on the frame after.</summary>
+        public static void PressKey(KeyCode key)
+        {
+            queued.Add((key, true));
+            queued.Add((key, false));
+        }
+
+        public static void HoldKey(KeyCode key) => queued.Add((key, true));
+
+        public static void ReleaseKey(KeyCode key) => queued.Add((key, false));
+
+        private static void Apply()
+        {
+            Input.downThisFrame.Clear();
+            Input.upThisFrame.Clear();
+            foreach (KeyCode key in releaseNextFrame.ToList())
+            {
+                Input.held.Remove(key);
+                Input.upThisFrame.Add(key);
+            }
+            releaseNextFrame.Clear();
+
+            var pending = queued.ToList();
+            queued.Clear();
+            foreach (var (key, down) in pending)
+            {
+                if (down)
+                {
+                    if (Input.held.Add(key)) Input.downThisFrame.Add(key);
+                }
+                else if (Input.downThisFrame.Contains(key))
+                {
+                    releaseNextFrame.Add(key);
+                }
+                else if (Input.held.Remove(key))
+                {
+                    Input.upThisFrame.Add(key);
+                }
+            }
+        }
+    }
+}
