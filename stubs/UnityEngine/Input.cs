@@ -1,7 +1,9 @@
 // Stand-in for the Unity engine's legacy Input: a keyboard whose keys the player's `key` command
 // or a test presses through Devices (this stand-in's own surface). A press is down for one frame.
+// The same presses reach the Input System keyboard (InputSystem.cs).
 using System.Collections.Generic;
 using System.Linq;
+using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine
 {
@@ -39,6 +41,15 @@ namespace UnityEngine
 
         public static void ReleaseKey(KeyCode key) => queued.Add((key, false));
 
+        private static void SetButton(KeyCode code, bool pressed)
+        {
+            KeyControl control = InputSystem.InputSystem.KeyFor(code);
+            if (control == null) return;
+            control.isPressed = pressed;
+            if (pressed) control.pressedFrame = Time.frameCount;
+            else control.releasedFrame = Time.frameCount;
+        }
+
         private static void Apply()
         {
             Input.downThisFrame.Clear();
@@ -47,6 +58,7 @@ namespace UnityEngine
             {
                 Input.held.Remove(key);
                 Input.upThisFrame.Add(key);
+                SetButton(key, false);
             }
             releaseNextFrame.Clear();
 
@@ -56,7 +68,11 @@ namespace UnityEngine
             {
                 if (down)
                 {
-                    if (Input.held.Add(key)) Input.downThisFrame.Add(key);
+                    if (Input.held.Add(key))
+                    {
+                        Input.downThisFrame.Add(key);
+                        SetButton(key, true);
+                    }
                 }
                 else if (Input.downThisFrame.Contains(key))
                 {
@@ -65,6 +81,7 @@ namespace UnityEngine
                 else if (Input.held.Remove(key))
                 {
                     Input.upThisFrame.Add(key);
+                    SetButton(key, false);
                 }
             }
         }
