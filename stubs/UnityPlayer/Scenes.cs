@@ -44,6 +44,12 @@ namespace UnityPlayer
             systems.AddComponent<RaceRadioEvents>();
             systems.AddComponent<RaceBattleRadioController>();
             systems.AddComponent<OpponentPaceRadioController>();
+            systems.AddComponent<TyreStrategyTracker>();
+            systems.AddComponent<TrackDatabase>();
+            systems.AddComponent<TipsManager>();
+            systems.AddComponent<PracticeCoachController>();
+            systems.AddComponent<SessionHistoryController>();
+            systems.AddComponent<LMUSessionHistoryBridge>();
         }
 
         private static VisualTreeAsset View(string file) =>

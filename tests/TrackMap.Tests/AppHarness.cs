@@ -42,6 +42,17 @@ namespace TrackMap.Tests
 
         public void Load(string scene) => SceneManager.LoadScene(scene);
 
+        /// <summary>Closes the app and the simulator and starts the app again on the same data folder.</summary>
+        public void Restart()
+        {
+            Engine.Reset();
+            replay?.Dispose();
+            replay = null;
+            lock (Log) Log.Clear();
+            Scenes.RegisterAll();
+            Engine.Start();
+        }
+
         /// <summary>Starts the simulator stand-in on a recording (header row first).</summary>
         public void Replay(params string[] recording)
         {
