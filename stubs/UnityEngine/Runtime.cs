@@ -91,6 +91,8 @@ namespace UnityEngine
 
         public static void Quit() => Engine.Quit();
 
+        public static void Quit(int exitCode) => Engine.Quit();
+
         public static void OpenURL(string url) => Debug.Log("[Application] OpenURL " + url);
 
         internal static void RaiseLog(string message, LogType type) => logMessageReceived?.Invoke(message, "", type);

@@ -50,6 +50,15 @@ namespace UnityPlayer
             systems.AddComponent<PracticeCoachController>();
             systems.AddComponent<SessionHistoryController>();
             systems.AddComponent<LMUSessionHistoryBridge>();
+
+            var ui = new GameObject("DashboardUI");
+            UIDocument document = ui.AddComponent<UIDocument>();
+            document.visualTreeAsset = View("DashboardUI.uxml");
+            document.panelSettings = new PanelSettings();
+            ui.AddComponent<DashboardController>();
+            ui.AddComponent<RaceAlertUIController>();
+            ui.AddComponent<DisableUIDeviceNavigation>();
+            ui.AddComponent<WindowModeController>();
         }
 
         private static VisualTreeAsset View(string file) =>
