@@ -371,9 +371,6 @@ public class LMUDataReader : MonoBehaviour
     }
 
     /// <summary>
-    /// Flattened VehicleScoringInfoV01 data used by the Hyper Lap AI.
-    /// </summary>
-    /// <summary>
     /// Values of LatestScoring.mGamePhase.
     /// </summary>
     public enum GamePhase : byte
@@ -391,6 +388,9 @@ public class LMUDataReader : MonoBehaviour
         SessionCompleted = SessionOver
     }
 
+    /// <summary>
+    /// Flattened VehicleScoringInfoV01 data used by the Hyper Lap AI.
+    /// </summary>
     [Serializable]
     public struct VehicleVibeDataFlat
     {

@@ -204,7 +204,6 @@ namespace UnityEngine.UIElements
                 else item.due = Now + Math.Max(1, item.interval);
                 item.action();
             }
-            Panel.UpdateAll();
         }
     }
 
@@ -227,6 +226,11 @@ namespace UnityEngine.UIElements
         public VisualElement focusedElement { get; internal set; }
         internal PanelSettings settings;
 
+        static Panel()
+        {
+            Engine.FrameEnd += UpdateAll;
+        }
+
         internal Panel(PanelSettings settings)
         {
             this.settings = settings;
@@ -236,6 +240,16 @@ namespace UnityEngine.UIElements
         }
 
         internal void Release() => panels.Remove(this);
+
+        /// <summary>A navigation move that nothing stopped takes focus to the next or previous focusable element.</summary>
+        internal void MoveFocus(VisualElement from, NavigationMoveDirection direction)
+        {
+            List<VisualElement> focusable = visualTree.Query<VisualElement>().ToList().Where(e => e.focusable && e.enabledInHierarchy).ToList();
+            if (focusable.Count == 0) return;
+            int step = direction == NavigationMoveDirection.Up || direction == NavigationMoveDirection.Left || direction == NavigationMoveDirection.Previous ? -1 : 1;
+            int index = focusable.IndexOf(from);
+            focusedElement = focusable[((index < 0 ? 0 : index + step) + focusable.Count) % focusable.Count];
+        }
 
         internal static IEnumerable<Panel> All => panels.ToList();
 
@@ -382,6 +396,7 @@ namespace UnityEngine.UIElements
                 if (path[i].Invoke(e, TrickleDown.NoTrickleDown)) return;
                 if (i == path.Count - 1) path[i].ExecuteDefaultAction(e);
             }
+            if (e is NavigationMoveEvent move && panel is Panel p) p.MoveFocus(this, move.direction);
         }
 
         private bool Invoke(EventBase e, TrickleDown phase)

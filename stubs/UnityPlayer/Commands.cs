@@ -54,7 +54,10 @@ namespace UnityPlayer
             }
         }
 
-        /// <summary>Sends a KeyDownEvent to the focused element of each open document.</summary>
+        /// <summary>
+        /// Presses the key for one frame on the keyboard, and sends it to the focused element of
+        /// each open document; an arrow key also sends a navigation move, as Unity's input module does.
+        /// </summary>
         public static bool Key(string key)
         {
             if (!Enum.TryParse(key, true, out KeyCode keyCode))
@@ -62,9 +65,16 @@ namespace UnityPlayer
                 Console.WriteLine("Unknown key " + key);
                 return false;
             }
+            Devices.PressKey(keyCode);
             foreach (UIDocument document in UnityEngine.Object.FindObjectsByType<UIDocument>(FindObjectsSortMode.None))
             {
-                document.focusedElement?.SendEvent(new KeyDownEvent { keyCode = keyCode });
+                VisualElement target = document.focusedElement ?? document.rootVisualElement;
+                target?.SendEvent(new KeyDownEvent { keyCode = keyCode });
+                NavigationMoveDirection direction = keyCode == KeyCode.UpArrow ? NavigationMoveDirection.Up
+                    : keyCode == KeyCode.DownArrow ? NavigationMoveDirection.Down
+                    : keyCode == KeyCode.LeftArrow ? NavigationMoveDirection.Left
+                    : keyCode == KeyCode.RightArrow ? NavigationMoveDirection.Right : NavigationMoveDirection.None;
+                if (direction != NavigationMoveDirection.None) target?.SendEvent(new NavigationMoveEvent { direction = direction });
             }
             return true;
         }
