@@ -11,6 +11,8 @@ using UnityEngine.UIElements;
 [RequireComponent(typeof(AudioSource))]
 public class HyperLapManager : MonoBehaviour
 {
+    private const string EngineerEndpoint = "engineer.php";
+
     public static HyperLapManager Instance { get; private set; }
 
     [Header("AI Engineer")]
@@ -122,9 +124,15 @@ public class HyperLapManager : MonoBehaviour
 
     private IEnumerator RequestEngineerLine(string prompt)
     {
-        if (!HyperLapCloudClient.TryGetEndpoint("engineer.php", out string url))
+        if (!HyperLapCloudClient.TryGetEndpoint(EngineerEndpoint, out string url))
         {
             Debug.LogWarning("[HyperLapManager] AI engineer endpoint unavailable.");
+            yield break;
+        }
+
+        if (GroqRequestDiagnostics.RemainingDelay(EngineerEndpoint) > 0f)
+        {
+            Debug.LogWarning("[HyperLapManager] AI engineer rate limited; radio call skipped.");
             yield break;
         }
 
@@ -153,9 +161,12 @@ public class HyperLapManager : MonoBehaviour
 
             if (string.IsNullOrEmpty(line))
             {
+                GroqRequestDiagnostics.ObserveFailure(request, EngineerEndpoint, "RADIO");
                 Debug.LogWarning("[HyperLapManager] AI radio call failed: " + HyperLapCloudClient.DescribeFailure(request));
                 yield break;
             }
+
+            GroqRequestDiagnostics.LogUsage(request.downloadHandler.text, EngineerEndpoint, "RADIO");
 
             TriggerDirectRadioCall(line);
         }
