@@ -44,6 +44,10 @@ namespace UnityPlayer
             systems.AddComponent<RaceRadioEvents>();
             systems.AddComponent<RaceBattleRadioController>();
             systems.AddComponent<OpponentPaceRadioController>();
+            systems.AddComponent<LmuInstallationManager>();
+            systems.AddComponent<HyperLap.Overlay.TrackMap.LmuTrackMapLoader>();
+            systems.AddComponent<OverlayProcessManager>();
+            systems.AddComponent<OverlayTelemetrySender>();
         }
 
         private static VisualTreeAsset View(string file) =>
