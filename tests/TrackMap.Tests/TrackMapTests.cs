@@ -50,7 +50,7 @@ namespace TrackMap.Tests
                 Assert.Equal(monza + "|MonzaWEC.AIW", loader.DisplayTrack.sourceFile);
 
                 app.Replay("time,c0.id,c0.isPlayer,t.trackName", "0,3,1,Sebring International Raceway");
-                app.Frames(130);
+                app.Until(() => loader.HasLiveTrack);
                 Assert.True(app.Logged("[LmuTrackMapLoader] Track geladen: Sebring International Raceway | AIW=SebringWEC.AIW | Main=3 | Pit=1 | MAS=" + sebring));
                 Assert.Equal(3, loader.DisplayTrack.mainTrackPoints.Count);
                 Assert.Equal(sebring + "|SebringWEC.AIW", loader.DisplayTrack.sourceFile);
