@@ -50,6 +50,10 @@ namespace UnityPlayer
             systems.AddComponent<PracticeCoachController>();
             systems.AddComponent<SessionHistoryController>();
             systems.AddComponent<LMUSessionHistoryBridge>();
+            systems.AddComponent<LmuInstallationManager>();
+            systems.AddComponent<HyperLap.Overlay.TrackMap.LmuTrackMapLoader>();
+            systems.AddComponent<OverlayProcessManager>();
+            systems.AddComponent<OverlayTelemetrySender>();
 
             var ui = new GameObject("DashboardUI");
             UIDocument document = ui.AddComponent<UIDocument>();
