@@ -113,6 +113,8 @@ namespace UnityEngine
             SceneManager.ResetScenes();
             Time.ResetClock();
             PlayerPrefs.Reload();
+            Devices.Reset();
+            Microphone.Reset();
         }
 
         #region Lifecycle

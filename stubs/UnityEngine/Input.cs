@@ -41,6 +41,21 @@ namespace UnityEngine
 
         public static void ReleaseKey(KeyCode key) => queued.Add((key, false));
 
+        /// <summary>Every key up again and nothing queued (Engine.Reset).</summary>
+        internal static void Reset()
+        {
+            queued.Clear();
+            releaseNextFrame.Clear();
+            Input.held.Clear();
+            Input.downThisFrame.Clear();
+            Input.upThisFrame.Clear();
+            foreach (var control in InputSystem.Keyboard.current.allControls.OfType<ButtonControl>())
+            {
+                control.isPressed = false;
+                control.pressedFrame = control.releasedFrame = -1;
+            }
+        }
+
         private static void SetButton(KeyCode code, bool pressed)
         {
             KeyControl control = InputSystem.InputSystem.KeyFor(code);

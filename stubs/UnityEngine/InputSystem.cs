@@ -38,6 +38,7 @@ namespace UnityEngine.InputSystem
         public bool synthetic => false;
         public bool noisy => false;
         public string path => device == null || device == this ? "/" + name : device.path + "/" + name;
+        public virtual IReadOnlyList<InputControl> children => new InputControl[0];
 
         public virtual float EvaluateMagnitude() => 0f;
         public virtual object ReadValueAsObject() => 0f;
@@ -48,6 +49,7 @@ namespace UnityEngine.InputSystem
         protected readonly List<InputControl> controls = new List<InputControl>();
 
         public IReadOnlyList<InputControl> allControls => controls;
+        public override IReadOnlyList<InputControl> children => controls;
         public InputDeviceDescription description { get; protected set; }
 
         public InputControl TryGetChildControl(string path) =>

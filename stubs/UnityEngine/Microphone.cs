@@ -50,6 +50,8 @@ namespace UnityEngine
             if (IsRecording(deviceName)) recordingClip = null;
         }
 
+        internal static void Reset() => recordingClip = null;
+
         /// <summary>Mono samples of a 16-bit PCM WAV, resampled to the given rate.</summary>
         private static float[] ReadWav(string path, int frequency)
         {

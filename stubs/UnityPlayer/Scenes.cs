@@ -60,6 +60,7 @@ namespace UnityPlayer
             document.visualTreeAsset = View("DashboardUI.uxml");
             document.panelSettings = new PanelSettings();
             ui.AddComponent<DashboardController>();
+            ui.AddComponent<AppSettingsController>();
             ui.AddComponent<RaceAlertUIController>();
             ui.AddComponent<DisableUIDeviceNavigation>();
             ui.AddComponent<WindowModeController>();
