@@ -13,7 +13,7 @@ public class LicenseManager : MonoBehaviour
     public static LicenseManager Instance { get; private set; }
 
     [Header("HyperLap License API")]
-    [SerializeField] private string apiBaseUrl = "https://license.example/api/license";
+    [SerializeField] private string apiBaseUrl = "https://racing-coach.example/api/license";
     [SerializeField][Range(3, 30)] private int requestTimeoutSeconds = 10;
 
     [Header("Debug")]

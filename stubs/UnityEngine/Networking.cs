@@ -70,6 +70,7 @@ namespace UnityEngine.Networking
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
         private static readonly HttpClient client = new HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
+        private static readonly HttpClient clientWithoutRedirects = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
         private static readonly List<UnityWebRequestAsyncOperation> pending = new List<UnityWebRequestAsyncOperation>();
         private readonly Dictionary<string, string> requestHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, string> responseHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -90,6 +91,7 @@ namespace UnityEngine.Networking
         public string url { get; set; }
         public string method { get; set; }
         public int timeout { get; set; }
+        public int redirectLimit { get; set; } = 32;
         public UploadHandler uploadHandler { get; set; }
         public DownloadHandler downloadHandler { get; set; }
         public Result result { get; private set; } = Result.InProgress;
@@ -143,7 +145,7 @@ namespace UnityEngine.Networking
                     }
                     message.Content = content;
 
-                    using (HttpResponseMessage response = await client.SendAsync(message, cancel.Token).ConfigureAwait(false))
+                    using (HttpResponseMessage response = await (redirectLimit == 0 ? clientWithoutRedirects : client).SendAsync(message, cancel.Token).ConfigureAwait(false))
                     {
                         byte[] body = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
                         foreach (var header in response.Headers.Concat(response.Content.Headers))

@@ -55,6 +55,14 @@ namespace UnityPlayer
             systems.AddComponent<OverlayProcessManager>();
             systems.AddComponent<OverlayTelemetrySender>();
 
+            var voice = new GameObject("Voice");
+            voice.AddComponent<VoiceInputController>();
+            voice.AddComponent<RepeatCalls>();
+            voice.AddComponent<VoiceQuestionsController>();
+            PushToTalkRadioSFX radioSfx = voice.AddComponent<PushToTalkRadioSFX>();
+            Inspect(radioSfx, "soundIN", PlaceholderClip("SoundIN"));
+            Inspect(radioSfx, "soundOUT", PlaceholderClip("SoundOUT"));
+
             var ui = new GameObject("DashboardUI");
             UIDocument document = ui.AddComponent<UIDocument>();
             document.visualTreeAsset = View("DashboardUI.uxml");
@@ -71,6 +79,9 @@ namespace UnityPlayer
 
         /// <summary>Missing art: a blank logo.</summary>
         private static Sprite PlaceholderLogo() => Sprite.Create(new Texture2D(512, 512), new Rect(0f, 0f, 512f, 512f), new Vector2(0.5f, 0.5f));
+
+        /// <summary>Missing art: a blank quarter-second click.</summary>
+        private static AudioClip PlaceholderClip(string name) => AudioClip.Create(name, 11025, 1, 44100, false);
 
         /// <summary>Sets a serialized field, as the scene file's inspector value would.</summary>
         private static void Inspect(object component, string field, object value)

@@ -1,8 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Text;
-using System.Threading;
 using UnityEngine;
 using UnityEngine.UIElements;
 using UnityPlayer;
@@ -11,21 +8,18 @@ using Xunit;
 namespace TrackMap.Tests
 {
     /// <summary>The start: splash, then the licence screen, against the refusing cloud stand-in.</summary>
-    public class LicenseTests : IDisposable
+    public class LicenseTests : IClassFixture<CloudFixture>
     {
-        private readonly int port = AppHarness.FreePort();
-        private readonly CloudServer.Server cloud;
+        private readonly int port;
 
-        public LicenseTests()
+        public LicenseTests(CloudFixture cloud)
         {
-            cloud = new CloudServer.Server(port);
+            port = cloud.Port;
         }
-
-        public void Dispose() => cloud.Dispose();
 
         private AppHarness StartApp(string hostMap = null)
         {
-            var app = new AppHarness(hostMap ?? "license.example=http://127.0.0.1:" + port);
+            var app = new AppHarness(hostMap ?? "racing-coach.example=http://127.0.0.1:" + port);
             app.Load("Splash");
             app.Until(() => app.Element<Label>("LicenseStatusLabel") != null && !UnityEngine.SceneManagement.SceneManager.GetSceneByName("Splash").IsValid());
             return app;
@@ -86,7 +80,7 @@ namespace TrackMap.Tests
         [Fact]
         public void StoredKeyRefusedByValidationIsDeleted()
         {
-            using (var app = new AppHarness("license.example=http://127.0.0.1:" + port))
+            using (var app = new AppHarness("racing-coach.example=http://127.0.0.1:" + port))
             {
                 Assert.True(SecureLicenseStorage.SaveLicenseKey("abcd-1234"));
                 Assert.True(SecureLicenseStorage.TryLoadLicenseKey(out string stored));
@@ -109,34 +103,17 @@ namespace TrackMap.Tests
         [InlineData(200, "HyperLap received an invalid response from the license server.")]
         public void ServerFailuresShowTheirMessageAndKeepTheKey(int status, string message)
         {
-            int failingPort = AppHarness.FreePort();
-            using (var server = new HttpListener())
+            using (var server = new OneAnswerServer(status, "<html>maintenance</html>"))
+            using (var app = new AppHarness("racing-coach.example=http://127.0.0.1:" + (status == 0 ? 1 : server.Port)))
             {
-                server.Prefixes.Add("http://127.0.0.1:" + failingPort + "/");
-                if (status != 0)
-                {
-                    server.Start();
-                    new Thread(() =>
-                    {
-                        HttpListenerContext context = server.GetContext();
-                        byte[] body = Encoding.UTF8.GetBytes("<html>maintenance</html>");
-                        context.Response.StatusCode = status;
-                        context.Response.OutputStream.Write(body, 0, body.Length);
-                        context.Response.Close();
-                    }) { IsBackground = true }.Start();
-                }
+                SecureLicenseStorage.SaveLicenseKey("ABCD-1234");
+                app.Load("Splash");
+                app.Until(() => app.Element<Label>("LicenseStatusLabel") != null);
+                app.Frames(5);
 
-                using (var app = new AppHarness("license.example=http://127.0.0.1:" + failingPort))
-                {
-                    SecureLicenseStorage.SaveLicenseKey("ABCD-1234");
-                    app.Load("Splash");
-                    app.Until(() => app.Element<Label>("LicenseStatusLabel") != null);
-                    app.Frames(5);
-
-                    Assert.Equal(message, app.Text("LicenseStatusLabel"));
-                    Assert.True(app.Element<VisualElement>("LicenseStatusBox").ClassListContains("license-status-error"));
-                    Assert.True(SecureLicenseStorage.HasStoredLicense());
-                }
+                Assert.Equal(message, app.Text("LicenseStatusLabel"));
+                Assert.True(app.Element<VisualElement>("LicenseStatusBox").ClassListContains("license-status-error"));
+                Assert.True(SecureLicenseStorage.HasStoredLicense());
             }
         }
     }
