@@ -399,14 +399,12 @@ namespace UnityEngine
         public bool isDone => done;
         public float progress { get; internal set; }
         public virtual bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed;
 
         internal void Complete()
         {
             if (done) return;
             progress = 1f;
             done = true;
-            completed?.Invoke(this);
             Engine.OperationCompleted(this);
         }
     }

@@ -11,12 +11,10 @@ namespace UnityEngine
     {
         internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
         internal static readonly HashSet<KeyCode> downThisFrame = new HashSet<KeyCode>();
-        internal static readonly HashSet<KeyCode> upThisFrame = new HashSet<KeyCode>();
 
         public static bool anyKeyDown => downThisFrame.Count > 0;
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => downThisFrame.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => upThisFrame.Contains(key);
     }
 
     /// <summary>Key presses injected from outside; they take effect at the start of the next frame.</summary>
@@ -48,11 +46,10 @@ namespace UnityEngine
             releaseNextFrame.Clear();
             Input.held.Clear();
             Input.downThisFrame.Clear();
-            Input.upThisFrame.Clear();
             foreach (var control in InputSystem.Keyboard.current.allControls.OfType<ButtonControl>())
             {
                 control.isPressed = false;
-                control.pressedFrame = control.releasedFrame = -1;
+                control.pressedFrame = -1;
             }
         }
 
@@ -62,17 +59,14 @@ namespace UnityEngine
             if (control == null) return;
             control.isPressed = pressed;
             if (pressed) control.pressedFrame = Time.frameCount;
-            else control.releasedFrame = Time.frameCount;
         }
 
         private static void Apply()
         {
             Input.downThisFrame.Clear();
-            Input.upThisFrame.Clear();
             foreach (KeyCode key in releaseNextFrame.ToList())
             {
                 Input.held.Remove(key);
-                Input.upThisFrame.Add(key);
                 SetButton(key, false);
             }
             releaseNextFrame.Clear();
@@ -95,7 +89,6 @@ namespace UnityEngine
                 }
                 else if (Input.held.Remove(key))
                 {
-                    Input.upThisFrame.Add(key);
                     SetButton(key, false);
                 }
             }

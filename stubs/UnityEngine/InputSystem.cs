@@ -103,11 +103,9 @@ namespace UnityEngine.InputSystem.Controls
     public class ButtonControl : InputControl
     {
         internal int pressedFrame = -1;
-        internal int releasedFrame = -1;
 
         public bool isPressed { get; internal set; }
         public bool wasPressedThisFrame => pressedFrame == Time.frameCount;
-        public bool wasReleasedThisFrame => releasedFrame == Time.frameCount;
 
         public override float EvaluateMagnitude() => isPressed ? 1f : 0f;
         public override object ReadValueAsObject() => isPressed ? 1f : 0f;

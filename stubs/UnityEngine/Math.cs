@@ -97,7 +97,6 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
 
         public static Color white => new Color(1f, 1f, 1f, 1f);
-        public static Color clear => new Color(0f, 0f, 0f, 0f);
     }
 
     public struct Rect

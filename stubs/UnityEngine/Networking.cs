@@ -65,7 +65,6 @@ namespace UnityEngine.Networking
     public class UnityWebRequest : IDisposable
     {
         public const string kHttpVerbPOST = "POST";
-        public const string kHttpVerbGET = "GET";
 
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 

@@ -200,7 +200,6 @@ namespace UnityEngine
         internal readonly List<Transform> children = new List<Transform>();
 
         public Transform parent { get; private set; }
-        public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
         public int childCount => children.Count;
@@ -244,8 +243,6 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine routine) => Engine.StopCoroutine(routine);
 
         public void StopCoroutine(IEnumerator routine) => Engine.StopCoroutine(this, routine);
-
-        public void StopAllCoroutines() => Engine.StopAllCoroutines(this);
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -254,9 +251,6 @@ namespace UnityEngine
         public Type type;
         public RequireComponent(Type type) { this.type = type; }
     }
-
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class DisallowMultipleComponent : Attribute { }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }

@@ -13,7 +13,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; private set; }
-        public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
@@ -26,13 +25,12 @@ namespace UnityEngine
             unscaledDeltaTime = delta;
             unscaledTime += delta;
             realtimeSinceStartup += delta;
-            deltaTime = delta * timeScale;
-            time += deltaTime;
+            time += delta * timeScale;
         }
 
         internal static void ResetClock()
         {
-            time = deltaTime = unscaledTime = unscaledDeltaTime = realtimeSinceStartup = 0f;
+            time = unscaledTime = unscaledDeltaTime = realtimeSinceStartup = 0f;
             frameCount = 0;
             timeScale = 1f;
         }

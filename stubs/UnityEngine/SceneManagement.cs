@@ -60,8 +60,6 @@ namespace UnityEngine.SceneManagement
         /// <summary>The stand-in's own call: the code that creates the named scene's objects.</summary>
         public static void RegisterSceneBuilder(string sceneName, Action build) => builders[sceneName] = build;
 
-        public static Scene GetActiveScene() => activeScene;
-
         public static Scene GetSceneByName(string name)
         {
             foreach (var pair in scenes)

@@ -113,15 +113,9 @@ namespace UnityEngine.UIElements
 
     public sealed class ClickEvent : EventBase<ClickEvent> { }
 
-    public sealed class PointerDownEvent : EventBase<PointerDownEvent>
-    {
-        public int button { get; set; }
-    }
+    public sealed class PointerDownEvent : EventBase<PointerDownEvent> { }
 
-    public sealed class PointerUpEvent : EventBase<PointerUpEvent>
-    {
-        public int button { get; set; }
-    }
+    public sealed class PointerUpEvent : EventBase<PointerUpEvent> { }
 
     public sealed class KeyDownEvent : EventBase<KeyDownEvent>
     {
@@ -135,75 +129,37 @@ namespace UnityEngine.UIElements
 
     public sealed class ChangeEvent<T> : EventBase<ChangeEvent<T>>
     {
-        public T previousValue { get; private set; }
         public T newValue { get; private set; }
 
-        public static ChangeEvent<T> GetPooled(T previousValue, T newValue) => new ChangeEvent<T> { previousValue = previousValue, newValue = newValue };
+        public static ChangeEvent<T> GetPooled(T previousValue, T newValue) => new ChangeEvent<T> { newValue = newValue };
     }
 
     #endregion
 
     #region Scheduler
 
-    public interface IVisualElementScheduledItem
-    {
-        IVisualElementScheduledItem Every(long intervalMs);
-        IVisualElementScheduledItem StartingIn(long delayMs);
-        void Pause();
-        void Resume();
-    }
-
     public sealed class IVisualElementScheduler
     {
-        private readonly VisualElement owner;
-
-        internal IVisualElementScheduler(VisualElement owner) { this.owner = owner; }
-
-        public IVisualElementScheduledItem Execute(Action timerUpdateEvent) => Scheduler.Add(owner, timerUpdateEvent);
+        public void Execute(Action timerUpdateEvent) => Scheduler.Add(timerUpdateEvent);
     }
 
-    /// <summary>Scheduled items run once a frame, after the scripts, from the player's clock.</summary>
+    /// <summary>Scheduled actions run once, on the next frame end, after the scripts.</summary>
     internal static class Scheduler
     {
-        private sealed class Item : IVisualElementScheduledItem
-        {
-            public VisualElement owner;
-            public Action action;
-            public long interval = -1;
-            public double due;
-            public bool paused;
-
-            public IVisualElementScheduledItem Every(long intervalMs) { interval = intervalMs; return this; }
-            public IVisualElementScheduledItem StartingIn(long delayMs) { due = Now + delayMs; return this; }
-            public void Pause() { paused = true; items.Remove(this); }
-            public void Resume() { if (paused) { paused = false; items.Add(this); } }
-        }
-
-        private static readonly List<Item> items = new List<Item>();
-
-        private static double Now => Time.unscaledTime * 1000.0;
+        private static readonly List<Action> actions = new List<Action>();
 
         static Scheduler()
         {
             Engine.FrameEnd += Run;
         }
 
-        internal static IVisualElementScheduledItem Add(VisualElement owner, Action action)
-        {
-            var item = new Item { owner = owner, action = action, due = Now };
-            items.Add(item);
-            return item;
-        }
+        internal static void Add(Action action) => actions.Add(action);
 
         private static void Run()
         {
-            foreach (Item item in items.ToList())
-            {
-                if (item.paused || Now < item.due) continue;
-                if (item.interval < 0) items.Remove(item);
-                else item.due = Now + Math.Max(1, item.interval);
-                item.action();
-            }
+            List<Action> due = actions.ToList();
+            actions.Clear();
+            foreach (Action action in due) action();
         }
     }
 
@@ -273,12 +229,11 @@ namespace UnityEngine.UIElements
 
         public string name { get; set; }
         public string tooltip { get; set; }
-        public object userData { get; set; }
         public bool focusable { get; set; }
         public IStyle style { get; } = new IStyle();
         public IResolvedStyle resolvedStyle { get; } = new IResolvedStyle();
         public VisualElementStyleSheetSet styleSheets { get; } = new VisualElementStyleSheetSet();
-        public IVisualElementScheduler schedule => new IVisualElementScheduler(this);
+        public IVisualElementScheduler schedule => new IVisualElementScheduler();
         public VisualElement parent { get; private set; }
         public Hierarchy hierarchy => new Hierarchy(this);
         public virtual VisualElement contentContainer => this;
@@ -345,11 +300,6 @@ namespace UnityEngine.UIElements
         public bool ClassListContains(string className) => classes.Contains(className);
         public IEnumerable<string> GetClasses() => classes.ToList();
 
-        public void EnableInClassList(string className, bool enable)
-        {
-            if (enable) classes.Add(className);
-            else classes.Remove(className);
-        }
 
         public void SetEnabled(bool value) => enabledSelfValue = value;
 
@@ -445,8 +395,6 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public class TemplateContainer : VisualElement { }
-
     public class TextElement : VisualElement
     {
         public virtual string text { get; set; } = "";
@@ -498,8 +446,6 @@ namespace UnityEngine.UIElements
     public abstract class BaseField<TValueType> : VisualElement, INotifyValueChanged<TValueType>
     {
         private TValueType rawValue;
-
-        public string label { get; set; }
 
         public virtual TValueType value
         {
@@ -642,13 +588,6 @@ namespace UnityEngine.UIElements
         internal string path;
 
         public static VisualTreeAsset Load(string path) => new VisualTreeAsset { path = path, name = System.IO.Path.GetFileNameWithoutExtension(path) };
-
-        public TemplateContainer CloneTree()
-        {
-            var container = new TemplateContainer();
-            CloneTree(container);
-            return container;
-        }
 
         public void CloneTree(VisualElement target) => UxmlLoader.Load(path, target);
     }

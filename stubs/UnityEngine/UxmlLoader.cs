@@ -1,5 +1,5 @@
 // Stand-in for Unity's UXML importer: reads a .uxml file into elements. It knows the controls the
-// scripts use and the attributes name, class, text, label, value, choices, index, low-value,
+// scripts use and the attributes name, class, text, value, choices, index, low-value,
 // high-value, focusable and an inline style's display and opacity.
 using System;
 using System.Globalization;
@@ -33,11 +33,6 @@ namespace UnityEngine.UIElements
                     case "focusable": element.focusable = value == "true"; break;
                     case "style": ApplyStyle(element, value); break;
                     case "text": if (element is TextElement t) t.text = value; break;
-                    case "label":
-                        if (element is BaseField<string> ls) ls.label = value;
-                        else if (element is BaseField<bool> lb) lb.label = value;
-                        else if (element is BaseField<int> li) li.label = value;
-                        break;
                     case "choices": if (element is DropdownField d) d.choices = value.Split(',').Select(c => c.Trim()).ToList(); break;
                     case "low-value": if (element is SliderInt lo) lo.lowValue = int.Parse(value, CultureInfo.InvariantCulture); break;
                     case "high-value": if (element is SliderInt hi) hi.highValue = int.Parse(value, CultureInfo.InvariantCulture); break;
