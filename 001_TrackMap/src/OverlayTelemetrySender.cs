@@ -45,8 +45,9 @@ public class OverlayTelemetrySender : MonoBehaviour
             return;
         }
 
-        // Nothing is built while no overlay listens; the next one to connect gets the points at
-        // once.
+        // Nothing is built while no overlay listens. The pipe keeps only the newest line, so the
+        // line sent as an overlay connects is usually replaced before it is written: a newly
+        // connected overlay gets the points with the next repeat.
         if (!pipeServer.IsConnected)
         {
             lastGeometryId = string.Empty;

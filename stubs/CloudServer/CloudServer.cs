@@ -3,7 +3,9 @@
 // answers valid=false. The AI endpoints do the work with what this machine has: transcribe.php
 // recognises the uploaded WAV with pocketsphinx against a small grammar of driver phrases
 // (driver.gram); engineer.php answers from what it is sent: a prompt that says "Reply exactly: X"
-// gets X, a question gets the context line that shares most words with it. Each request is logged.
+// gets X, a question gets the context line with values that shares most words with it (not a
+// "[...]" heading, not the "Response length:" line), or "I have no data on that." when no such
+// line shares a word. Each request is logged.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -123,9 +125,11 @@ namespace CloudServer
             if (exact.Success) return exact.Groups[1].Value.Trim().Trim('\'', '"').Trim();
 
             HashSet<string> asked = Words(question);
-            string[] lines = context.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToArray();
-            if (lines.Length == 0) return null;
-            return lines.OrderByDescending(l => Words(l).Count(asked.Contains)).First();
+            (string line, int shared) best = context.Split('\n').Select(l => l.Trim())
+                .Where(l => l.Length > 0 && !Regex.IsMatch(l, @"^\[.*\]$") && !l.StartsWith("Response length:"))
+                .Select(l => (l, Words(l).Count(asked.Contains)))
+                .OrderByDescending(c => c.Item2).FirstOrDefault();
+            return best.shared > 0 ? best.line : "I have no data on that.";
         }
 
         private static HashSet<string> Words(string text) =>

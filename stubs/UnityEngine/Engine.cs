@@ -80,9 +80,13 @@ namespace UnityEngine
             SceneManager.ProcessOperations();
             FrameEnd?.Invoke();
             ProcessDestroyQueue();
+            if (QuitRequested) DestroyAll();
         }
 
-        /// <summary>Sends OnApplicationQuit to every live script, as Unity does before it exits.</summary>
+        /// <summary>
+        /// Sends OnApplicationQuit to every live script, as Unity does before it exits; the frame's
+        /// end then disables and destroys every object.
+        /// </summary>
         public static void Quit()
         {
             foreach (MonoBehaviour mb in behaviours.ToList())
@@ -95,11 +99,7 @@ namespace UnityEngine
         /// <summary>Destroys every object and scene and restarts the clock (between tests).</summary>
         public static void Reset()
         {
-            foreach (GameObject go in gameObjects.ToList())
-            {
-                if (go.transform.parent == null) go.DestroyNow();
-            }
-            gameObjects.Clear();
+            DestroyAll();
             behaviours.Clear();
             awoken.Clear();
             enabledNow.Clear();
@@ -118,6 +118,15 @@ namespace UnityEngine
         }
 
         #region Lifecycle
+
+        private static void DestroyAll()
+        {
+            foreach (GameObject go in gameObjects.ToList())
+            {
+                if (go.transform.parent == null) go.DestroyNow();
+            }
+            gameObjects.Clear();
+        }
 
         internal static void Register(GameObject go) => gameObjects.Add(go);
 

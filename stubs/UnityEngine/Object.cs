@@ -172,6 +172,8 @@ namespace UnityEngine
             if (destroyed) return;
             foreach (Transform child in transform.children.ToList()) child.gameObject.DestroyNow();
             if (activeInHierarchy) Engine.Deactivate(this);
+            // Every script gets OnDestroy while its siblings are still alive, as in Unity.
+            foreach (MonoBehaviour mb in components.OfType<MonoBehaviour>().ToList()) Engine.DestroyBehaviour(mb);
             foreach (Component c in components.ToList()) c.DestroyNow();
             transform.SetParent(null, false);
             destroyed = true;

@@ -49,7 +49,8 @@ namespace UnityPlayer
                 case null: return NotFound(name);
                 case BaseField<string> text: text.value = value; return true;
                 case Toggle toggle: toggle.value = value == "true" || value == "1" || value == "on"; return true;
-                case SliderInt slider: slider.value = int.Parse(value, CultureInfo.InvariantCulture); return true;
+                case SliderInt slider when int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out int number): slider.value = number; return true;
+                case SliderInt _: Console.WriteLine(name + " takes a whole number"); return false;
                 default: Console.WriteLine(name + " takes no value"); return false;
             }
         }

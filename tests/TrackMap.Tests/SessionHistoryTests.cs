@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using UnityEngine;
+using UnityPlayer;
 using Xunit;
 
 namespace TrackMap.Tests
@@ -52,6 +53,27 @@ namespace TrackMap.Tests
                 Assert.Equal(recorded, JsonUtility.ToJson(History.LastSession));
             }
         }
+        [Fact]
+        public void SessionQuitMidwayIsCompletedAtTheNextStart()
+        {
+            using (var app = new AppHarness())
+            {
+                app.Replay(Header, Start, "2,,,,,,,,,30", "3,,,,,,,,,,65", "4,,,,,,,1,100");
+                app.Load("Dashboard");
+                app.RunTo(6);
+                Commands.Run("quit");
+                app.Frames(1);
+                Assert.Contains("Session ended", File.ReadAllText(Path.Combine(app.DataPath, "HyperLap_SessionHistory.json")));
+
+                app.Restart();
+                app.Load("Dashboard");
+                app.Frames(1);
+                Commands.Click("NavCoach");
+                app.Frames(1);
+                Assert.Equal("Completed", app.Text("CoachSessionStatus"));
+            }
+        }
+
         [Fact]
         public void OlderLastSessionFileIsTakenOverAsRealHistory()
         {
