@@ -163,16 +163,6 @@ namespace UnityEngine
             Send(mb, "OnDisable");
         }
 
-        internal static void Activate(GameObject go)
-        {
-            foreach (MonoBehaviour mb in BehavioursIn(go))
-            {
-                if (deferDepth > 0) continue;
-                if (!awoken.Contains(mb)) Awake(mb);
-                else if (mb.enabled) Enable(mb);
-            }
-        }
-
         internal static void Deactivate(GameObject go)
         {
             foreach (MonoBehaviour mb in BehavioursIn(go))
@@ -270,11 +260,6 @@ namespace UnityEngine
             coroutines.Remove(coroutine);
         }
 
-        internal static void StopCoroutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine c in coroutines.Where(c => c.owner == owner && c.root == routine).ToList()) StopCoroutine(c);
-        }
-
         internal static void StopAllCoroutines(MonoBehaviour owner)
         {
             foreach (Coroutine c in coroutines.Where(c => ReferenceEquals(c.owner, owner)).ToList()) StopCoroutine(c);
@@ -348,7 +333,6 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour owner;
-        internal readonly IEnumerator root;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal object wait;
         internal bool finished;
@@ -357,7 +341,6 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             this.owner = owner;
-            root = routine;
             stack.Push(routine);
         }
     }

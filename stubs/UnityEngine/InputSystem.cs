@@ -19,7 +19,7 @@ namespace UnityEngine.InputSystem
 
     public sealed class InputSettings
     {
-        public enum BackgroundBehavior { ResetAndDisableNonBackgroundDevices, ResetAndDisableAllDevices, IgnoreFocus }
+        public enum BackgroundBehavior { IgnoreFocus }
 
         public BackgroundBehavior backgroundBehavior { get; set; }
     }

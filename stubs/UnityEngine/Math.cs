@@ -40,8 +40,6 @@ namespace UnityEngine
         public static Vector2 LerpUnclamped(Vector2 a, Vector2 b, float t) => new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
 
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
-        public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
     }
 
     public struct Vector3
@@ -50,7 +48,6 @@ namespace UnityEngine
 
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
 
-        public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 one => new Vector3(1f, 1f, 1f);
 
         public float sqrMagnitude => x * x + y * y + z * z;
@@ -64,7 +61,6 @@ namespace UnityEngine
 
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
 
-        public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
     }
@@ -116,7 +112,5 @@ namespace UnityEngine
 
         /// <summary>An int from min (inclusive) to max (exclusive), as Unity's int overload.</summary>
         public static int Range(int min, int max) => max <= min ? min : generator.Next(min, max);
-
-        public static float Range(float min, float max) => min + (float)generator.NextDouble() * (max - min);
     }
 }

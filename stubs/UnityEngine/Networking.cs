@@ -50,7 +50,6 @@ namespace UnityEngine.Networking
     public class DownloadHandler : IDisposable
     {
         internal byte[] payload;
-        public byte[] data => payload;
         public string text => payload == null ? null : Encoding.UTF8.GetString(payload);
         public void Dispose() { }
     }
@@ -96,7 +95,6 @@ namespace UnityEngine.Networking
         public Result result { get; private set; } = Result.InProgress;
         public long responseCode { get; private set; }
         public string error { get; private set; }
-        public bool isDone => result != Result.InProgress;
 
         public static UnityWebRequest Post(string uri, WWWForm formData)
         {

@@ -8,7 +8,7 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     public class Object
     {
@@ -82,8 +82,6 @@ namespace UnityEngine
         public Transform transform { get; internal set; }
         public Scene scene { get; internal set; }
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -91,11 +89,6 @@ namespace UnityEngine
             Engine.Register(this);
             transform = new Transform();
             Attach(transform);
-        }
-
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type type in components) AddComponent(type);
         }
 
         public bool activeSelf => activeSelfValue;
@@ -108,15 +101,6 @@ namespace UnityEngine
                 Transform parent = transform.parent;
                 return parent == null || parent.gameObject.activeInHierarchy;
             }
-        }
-
-        public void SetActive(bool value)
-        {
-            if (activeSelfValue == value) return;
-            bool wasActive = activeInHierarchy;
-            activeSelfValue = value;
-            if (!wasActive && activeInHierarchy) Engine.Activate(this);
-            else if (wasActive && !activeInHierarchy) Engine.Deactivate(this);
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -182,8 +166,6 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
 
-        public Transform transform => gameObject.transform;
-
         public T GetComponent<T>() => gameObject.GetComponent<T>();
 
         internal override void DestroyNow()
@@ -202,9 +184,6 @@ namespace UnityEngine
         public Transform parent { get; private set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
-        public int childCount => children.Count;
-
-        public Transform GetChild(int index) => children[index];
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
@@ -214,8 +193,6 @@ namespace UnityEngine
             newParent.children.Add(this);
             gameObject.MoveToScene(newParent.gameObject.scene);
         }
-
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
     }
 
     public class Behaviour : Component
@@ -241,8 +218,6 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
 
         public void StopCoroutine(Coroutine routine) => Engine.StopCoroutine(routine);
-
-        public void StopCoroutine(IEnumerator routine) => Engine.StopCoroutine(this, routine);
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -289,14 +264,13 @@ namespace UnityEngine
         public ContextMenu(string itemName) { }
     }
 
-    public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad, AfterAssembliesLoaded, BeforeSplashScreen, SubsystemRegistration }
+    public enum RuntimeInitializeLoadType { SubsystemRegistration }
 
     /// <summary>Methods with this attribute run when the engine starts (Engine.Start).</summary>
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
         public RuntimeInitializeLoadType loadType { get; }
-        public RuntimeInitializeOnLoadMethodAttribute() : this(RuntimeInitializeLoadType.AfterSceneLoad) { }
         public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { this.loadType = loadType; }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: Time, Debug, Application, PlayerPrefs, SystemInfo and Screen.
+// Stand-in for the Unity engine: Time, Debug, Application, PlayerPrefs and SystemInfo.
 // The clock is the player's (Engine.Step), so tests step it by a fixed delta.
 using System;
 using System.Collections.Generic;
@@ -36,7 +36,7 @@ namespace UnityEngine
         }
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Warning, Log, Exception }
 
     public static class Debug
     {

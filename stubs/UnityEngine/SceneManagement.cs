@@ -13,7 +13,6 @@ namespace UnityEngine.SceneManagement
     {
         internal int handle;
 
-        public string name => SceneManager.Info(this)?.name;
         public bool isLoaded => SceneManager.Info(this)?.loaded ?? false;
         public bool IsValid() => SceneManager.Info(this) != null;
 

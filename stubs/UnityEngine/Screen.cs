@@ -2,7 +2,7 @@
 // scripts can set; nothing is shown.
 namespace UnityEngine
 {
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
+    public enum FullScreenMode { FullScreenWindow, Windowed }
 
     public struct Resolution
     {

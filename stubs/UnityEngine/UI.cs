@@ -2,7 +2,7 @@
 // RawImage, Sprite, Texture2D). Nothing is drawn: they keep the values the scripts set.
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     public class RectTransform : Transform
     {
@@ -69,7 +69,7 @@ namespace UnityEngine.UI
 
     public sealed class CanvasScaler : Behaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ScaleWithScreenSize }
 
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; }

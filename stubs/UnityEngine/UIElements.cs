@@ -9,11 +9,11 @@ namespace UnityEngine.UIElements
 {
     public enum DisplayStyle { Flex, None }
     public enum TrickleDown { NoTrickleDown, TrickleDown }
-    public enum ScrollViewMode { Vertical, Horizontal, VerticalAndHorizontal }
-    public enum ScrollerVisibility { Auto, AlwaysVisible, Hidden }
-    public enum StyleKeyword { Undefined, Null, Auto, None, Initial }
-    public enum PanelScaleMode { ConstantPixelSize, ConstantPhysicalSize, ScaleWithScreenSize }
-    public enum NavigationMoveDirection { None, Left, Up, Right, Down, Next, Previous }
+    public enum ScrollViewMode { Vertical }
+    public enum ScrollerVisibility { Auto, Hidden }
+    public enum StyleKeyword { Undefined, Null }
+    public enum PanelScaleMode { ConstantPixelSize }
+    public enum NavigationMoveDirection { None, Left, Up, Right, Down, Previous }
 
     public delegate void EventCallback<in TEventType>(TEventType evt);
 
@@ -23,7 +23,6 @@ namespace UnityEngine.UIElements
     {
         public float value;
         public Length(float value) { this.value = value; }
-        public static implicit operator Length(float value) => new Length(value);
     }
 
     public struct StyleLength
@@ -32,7 +31,6 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword;
         public StyleLength(float v) { value = new Length(v); keyword = StyleKeyword.Undefined; }
         public static implicit operator StyleLength(float v) => new StyleLength(v);
-        public static implicit operator StyleLength(Length v) => new StyleLength(v.value);
         public static implicit operator StyleLength(StyleKeyword k) => new StyleLength { keyword = k };
     }
 
@@ -106,10 +104,7 @@ namespace UnityEngine.UIElements
         public void Dispose() { }
     }
 
-    public abstract class EventBase<T> : EventBase where T : EventBase<T>, new()
-    {
-        public static T GetPooled() => new T();
-    }
+    public abstract class EventBase<T> : EventBase where T : EventBase<T>, new() { }
 
     public sealed class ClickEvent : EventBase<ClickEvent> { }
 
@@ -207,8 +202,6 @@ namespace UnityEngine.UIElements
             focusedElement = focusable[((index < 0 ? 0 : index + step) + focusable.Count) % focusable.Count];
         }
 
-        internal static IEnumerable<Panel> All => panels.ToList();
-
         internal static void UpdateAll()
         {
             foreach (Panel panel in panels.ToList())
@@ -238,7 +231,6 @@ namespace UnityEngine.UIElements
         public Hierarchy hierarchy => new Hierarchy(this);
         public virtual VisualElement contentContainer => this;
         public int childCount => contentContainer.children.Count;
-        public VisualElement this[int index] => contentContainer.children[index];
         public bool enabledSelf => enabledSelfValue;
         public bool enabledInHierarchy => enabledSelfValue && (parent == null || parent.enabledInHierarchy);
 
@@ -268,14 +260,10 @@ namespace UnityEngine.UIElements
             child.parent = null;
         }
 
-        public void RemoveAt(int index) => Remove(contentContainer.children[index]);
-
         public void Clear()
         {
             foreach (VisualElement child in contentContainer.children.ToList()) Remove(child);
         }
-
-        public int IndexOf(VisualElement element) => contentContainer.children.IndexOf(element);
 
         public bool Contains(VisualElement child)
         {
@@ -411,7 +399,6 @@ namespace UnityEngine.UIElements
         public event Action clicked;
 
         public Button() { focusable = true; }
-        public Button(Action clickEvent) : this() { clicked += clickEvent; }
 
         protected override void ExecuteDefaultAction(EventBase evt)
         {
@@ -503,12 +490,6 @@ namespace UnityEngine.UIElements
     {
         public List<string> choices { get; set; } = new List<string>();
 
-        public int index
-        {
-            get => choices?.IndexOf(value) ?? -1;
-            set => this.value = choices != null && value >= 0 && value < choices.Count ? choices[value] : null;
-        }
-
         public DropdownField() { focusable = true; }
     }
 
@@ -551,9 +532,6 @@ namespace UnityEngine.UIElements
         public static T Q<T>(this VisualElement e, string name = null, string className = null) where T : VisualElement =>
             e.Query<T>(name, className).First();
 
-        public static VisualElement Q(this VisualElement e, string name = null, string className = null) =>
-            e.Q<VisualElement>(name, className);
-
         /// <summary>Depth-first, the element itself included, over the whole hierarchy.</summary>
         public static UQueryBuilder<T> Query<T>(this VisualElement e, string name = null, string className = null) where T : VisualElement
         {
@@ -561,9 +539,6 @@ namespace UnityEngine.UIElements
             Collect(e, name, className, matches);
             return new UQueryBuilder<T>(matches);
         }
-
-        public static UQueryBuilder<VisualElement> Query(this VisualElement e, string name = null, string className = null) =>
-            e.Query<VisualElement>(name, className);
 
         private static void Collect<T>(VisualElement e, string name, string className, List<T> matches) where T : VisualElement
         {

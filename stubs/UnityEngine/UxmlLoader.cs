@@ -1,6 +1,6 @@
 // Stand-in for Unity's UXML importer: reads a .uxml file into elements. It knows the controls the
-// scripts use and the attributes name, class, text, value, choices, index, low-value,
-// high-value, focusable and an inline style's display and opacity.
+// scripts use and the attributes name, class, text, choices, low-value, high-value and an inline
+// style's display.
 using System;
 using System.Globalization;
 using System.Linq;
@@ -30,24 +30,12 @@ namespace UnityEngine.UIElements
                     case "class":
                         foreach (string c in value.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)) element.AddToClassList(c);
                         break;
-                    case "focusable": element.focusable = value == "true"; break;
                     case "style": ApplyStyle(element, value); break;
                     case "text": if (element is TextElement t) t.text = value; break;
                     case "choices": if (element is DropdownField d) d.choices = value.Split(',').Select(c => c.Trim()).ToList(); break;
                     case "low-value": if (element is SliderInt lo) lo.lowValue = int.Parse(value, CultureInfo.InvariantCulture); break;
                     case "high-value": if (element is SliderInt hi) hi.highValue = int.Parse(value, CultureInfo.InvariantCulture); break;
                 }
-            }
-
-            // Values after the ranges and choices they depend on.
-            string initial = (string)xml.Attribute("value");
-            string index = (string)xml.Attribute("index");
-            if (element is DropdownField dropdown && index != null) dropdown.SetValueWithoutNotify(dropdown.choices.ElementAtOrDefault(int.Parse(index, CultureInfo.InvariantCulture)));
-            if (initial != null)
-            {
-                if (element is BaseField<string> s) s.SetValueWithoutNotify(initial);
-                else if (element is Toggle toggle) toggle.SetValueWithoutNotify(initial == "true");
-                else if (element is SliderInt slider) slider.SetValueWithoutNotify(int.Parse(initial, CultureInfo.InvariantCulture));
             }
 
             parent.Add(element);
@@ -80,7 +68,6 @@ namespace UnityEngine.UIElements
                 switch (parts[0].Trim())
                 {
                     case "display": element.style.display = value == "none" ? DisplayStyle.None : DisplayStyle.Flex; break;
-                    case "opacity": element.style.opacity = float.Parse(value, CultureInfo.InvariantCulture); break;
                 }
             }
         }
