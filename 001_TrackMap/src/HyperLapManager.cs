@@ -30,7 +30,6 @@ public class HyperLapManager : MonoBehaviour
     private AudioSource radioSource;
     private float onAirUntil;
     private int aiRequestsInFlight;
-    private float lastTelemetryTime = float.NegativeInfinity;
 
     /// <summary>
     /// True while a line is on air, waiting for its turn, or being fetched from the AI engineer.
@@ -79,7 +78,6 @@ public class HyperLapManager : MonoBehaviour
 
     public void NotifyTelemetryReceived()
     {
-        lastTelemetryTime = Time.unscaledTime;
     }
 
     public void UpdateAudioVolume(float volume01)

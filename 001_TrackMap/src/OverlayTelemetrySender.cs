@@ -11,8 +11,6 @@ using UnityEngine;
 /// </summary>
 public class OverlayTelemetrySender : MonoBehaviour
 {
-    public static OverlayTelemetrySender Instance { get; private set; }
-
     [Header("References")]
     [SerializeField] private LMUDataReader lmuDataReader;
     [SerializeField] private LmuTrackMapLoader trackMapLoader;
@@ -27,13 +25,6 @@ public class OverlayTelemetrySender : MonoBehaviour
 
     private void Awake()
     {
-        if (Instance != null && Instance != this)
-        {
-            Destroy(this);
-            return;
-        }
-
-        Instance = this;
         pipeServer = new OverlayPipeServer();
         pipeServer.Start();
     }

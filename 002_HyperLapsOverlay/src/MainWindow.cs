@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.Json;
@@ -211,15 +210,7 @@ public sealed class MainWindow : Window
 
         steeringOffset.X = Math.Clamp(data.Steering, -1, 1) * STEERING_TRAVEL;
 
-        // An explicit null gearText falls back to the gear number: below zero is reverse.
-        gearText.Text = data.GearText is { Length: > 0 } text
-            ? text
-            : data.Gear switch
-            {
-                < 0 => "R",
-                0 => "N",
-                _ => data.Gear.ToString(CultureInfo.InvariantCulture)
-            };
+        gearText.Text = data.GearText;
 
         rpmFill.Width = data.MaxRpm > 0
             ? Math.Clamp(data.Rpm / data.MaxRpm, 0, 1) * RPM_BAR_WIDTH
@@ -268,10 +259,9 @@ public sealed class MainWindow : Window
             tyresWidget,
             editMode || data is { SessionActive: true, TyresEnabled: true, TyresAvailable: true });
 
-        // The app keeps opacity within 0.1..1 and scale within 0.5..2; a missing field reads as
-        // zero and is held to the same range.
-        canvas.Opacity = data is null ? 1 : Math.Clamp(data.OverlayOpacity, 0.1, 1);
-        widgetScale.ScaleX = data is null ? 1 : Math.Clamp(data.OverlayScale, 0.5, 2);
+        // The app keeps opacity within 0.1..1 and scale within 0.5..2.
+        canvas.Opacity = data is null ? 1 : data.OverlayOpacity;
+        widgetScale.ScaleX = data is null ? 1 : data.OverlayScale;
         widgetScale.ScaleY = widgetScale.ScaleX;
 
         Visibility = editMode || data is { OverlayEnabled: true }

@@ -122,9 +122,6 @@ namespace Simulator
             scoring = scoringMap.CreateViewAccessor();
         }
 
-        /// <summary>The time of the last row: the replay has played out after it.</summary>
-        public double Duration => rows.Count > 0 ? rows[rows.Count - 1].time : 0;
-
         /// <summary>Writes the state at this moment of the replay and bumps the scoring version.</summary>
         public void Update(double seconds)
         {
