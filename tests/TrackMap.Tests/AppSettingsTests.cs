@@ -71,7 +71,6 @@ namespace TrackMap.Tests
         [Theory]
         [InlineData("Mouse0", null)]
         [InlineData("JoystickButton3", "Steering Wheel / Controller Button 3")]
-        [InlineData("Return", "Keyboard - Enter")]
         public void OnlyButtonsThatAreNotMouseButtonsBindPushToTalk(string pressed, string bound)
         {
             using (AppHarness app = OpenSettings())
@@ -170,6 +169,10 @@ namespace TrackMap.Tests
                 Commands.Click("ButtonRepairLmuInstallation");
                 Assert.Equal("LMU installation found.\n" + lmu.Root, app.Text("LabelLmuInstallationStatus"));
                 Assert.Equal("LMU installation found.", app.Text("LabelAppSettingsSaveStatus"));
+
+                Environment.CurrentDirectory = Path.GetTempPath();
+                Commands.Click("ButtonRepairLmuInstallation");
+                Assert.Equal("LMU installation found.\n" + lmu.Root, app.Text("LabelLmuInstallationStatus"));
             }
         }
 

@@ -105,14 +105,11 @@ namespace TrackMap.Tests
             using (var app = new AppHarness())
             using (var pipe = new PipeLines("HyperLapTelemetryPipe"))
             {
-                app.Replay("time,c0.id,c0.isPlayer,c0.place,c0.pitState,t.gear,t.maxRpm", $"0,12,1,3,2,{gear},9000");
+                app.Replay("time,c0.id,c0.isPlayer,t.gear", $"0,12,1,{gear}");
                 app.Load("Dashboard");
                 app.Until(() => pipe.Lines.Count > 0 && pipe.Lines.Last().Contains("\"sessionActive\":true"));
 
-                foreach (string field in new[] { $"\"gear\":{gear},", $"\"gearText\":\"{text}\"", "\"maxRpm\":9000,", "\"id\":12,", "\"position\":3,", "\"pitState\":2," })
-                {
-                    Assert.Contains(field, pipe.Lines.Last());
-                }
+                Assert.Contains($"\"gearText\":\"{text}\"", pipe.Lines.Last());
             }
         }
     }

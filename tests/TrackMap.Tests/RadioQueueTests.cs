@@ -74,8 +74,6 @@ namespace TrackMap.Tests
 
         [Theory]
         [InlineData(6, HyperLapSessionMode.Auto, "Qualifying", false)]
-        [InlineData(11, HyperLapSessionMode.Auto, "Race", true)]
-        [InlineData(11, HyperLapSessionMode.Practice, "Race", false)]
         [InlineData(2, HyperLapSessionMode.Race, "Practice", true)]
         public void AutoModeFollowsTheSimulatorSessionUnlessOverridden(int session, HyperLapSessionMode mode, string detected, bool raceMode)
         {

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Reflection;
 using System.Text;
@@ -11,29 +10,6 @@ namespace TrackMap.Tests
     /// <summary>The simulator's install folder and the track map read from its archives.</summary>
     public class TrackMapTests
     {
-        [Fact]
-        public void RepairFindsTheSteamInstallFolderAndKeepsIt()
-        {
-            using (var app = new AppHarness())
-            {
-                app.Load("Dashboard");
-                Assert.Equal("LMU installation not found. Select your Le Mans Ultimate folder.", LmuInstallationManager.StatusMessage);
-                Assert.False(LmuInstallationManager.TryGetInstallPath(out _));
-
-                using (var lmu = new LmuFolder())
-                {
-                    LmuInstallationManager.Instance.DetectAndConfigure();
-                    Assert.Equal("LMU installation found.", LmuInstallationManager.StatusMessage);
-                    Assert.Equal(lmu.Root, LmuInstallationManager.InstallPath);
-
-                    Environment.CurrentDirectory = Path.GetTempPath();
-                    LmuInstallationManager.Instance.DetectAndConfigure();
-                    Assert.True(LmuInstallationManager.TryGetInstallPath(out string kept));
-                    Assert.Equal(lmu.Root, kept);
-                }
-            }
-        }
-
         [Fact]
         public void LoaderShowsTheDemoTrackThenTheLiveTrackOfTheReplay()
         {

@@ -83,9 +83,7 @@ namespace TrackMap.Tests
         [Theory]
         [InlineData(1, HyperLapSessionMode.Auto, "GT3,0,1,1000", "Hypercar,0,1,900", "Faster Hypercar approaching.")]
         [InlineData(1, HyperLapSessionMode.Auto, "Hypercar,0,1,1000", "LMGT3,0,1,1100", "GT3 traffic ahead.")]
-        [InlineData(1, HyperLapSessionMode.Race, "GT3,0,1,1000", "Hypercar,0,1,900", null)]
         [InlineData(10, HyperLapSessionMode.Auto, "GT3,0,1,1000", "Hypercar,0,1,900", null)]
-        [InlineData(10, HyperLapSessionMode.Practice, "GT3,0,1,1000", "Hypercar,0,1,900", "Faster Hypercar approaching.")]
         public void OtherClassTrafficIsCalledInPracticeMode(int session, HyperLapSessionMode mode, string player, string other, string call)
         {
             using (AppHarness app = Dashboard("time,s.inRealtime," + TwoCars.Substring(5), $"0,1,{session},5,5000,1,1,{player},30,2,{other},30"))

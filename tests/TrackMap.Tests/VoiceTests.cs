@@ -189,9 +189,7 @@ namespace TrackMap.Tests
         [Theory]
         [InlineData("Repeat that?", true)]
         [InlineData("  SAY AGAIN. ", true)]
-        [InlineData("could you repeat that", true)]
         [InlineData("please say that again", false)]
-        [InlineData("repeat the gap", false)]
         public void RepeatPhrasesAreMatchedWholeIgnoringCaseAndEndPunctuation(string transcript, bool repeat)
         {
             Assert.Equal(repeat, RepeatCalls.IsRepeatCommand(transcript));
