@@ -1,7 +1,5 @@
-using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.Networking;
 using UnityEngine.UIElements;
 
 /// <summary>
@@ -11,8 +9,6 @@ using UnityEngine.UIElements;
 [RequireComponent(typeof(AudioSource))]
 public class HyperLapManager : MonoBehaviour
 {
-    private const string EngineerEndpoint = "engineer.php";
-
     public static HyperLapManager Instance { get; private set; }
 
     [Header("AI Engineer")]
@@ -117,57 +113,12 @@ public class HyperLapManager : MonoBehaviour
             return;
         }
 
-        StartCoroutine(RequestEngineerLine(prompt));
-    }
-
-    private IEnumerator RequestEngineerLine(string prompt)
-    {
-        if (!HyperLapCloudClient.TryGetEndpoint(EngineerEndpoint, out string url))
-        {
-            Debug.LogWarning("[HyperLapManager] AI engineer endpoint unavailable.");
-            yield break;
-        }
-
-        if (GroqRequestDiagnostics.RemainingDelay(EngineerEndpoint) > 0f)
-        {
-            Debug.LogWarning("[HyperLapManager] AI engineer rate limited; radio call skipped.");
-            yield break;
-        }
-
-        if (!HyperLapCloudClient.TryCreateChatPayload("radio", prompt, "", out string json, out string error))
-        {
-            Debug.LogWarning("[HyperLapManager] AI radio call not sent: " + error);
-            yield break;
-        }
-
         aiRequestsInFlight++;
-
-        using (UnityWebRequest request = new UnityWebRequest(url, UnityWebRequest.kHttpVerbPOST))
+        StartCoroutine(HyperLapCloudClient.AskEngineer("radio", prompt, "", "RADIO", 0, line =>
         {
-            request.uploadHandler = new UploadHandlerRaw(System.Text.Encoding.UTF8.GetBytes(json));
-            request.downloadHandler = new DownloadHandlerBuffer();
-            request.SetRequestHeader("Content-Type", "application/json");
-            request.SetRequestHeader("Accept", "application/json");
-
-            yield return request.SendWebRequest();
-
             aiRequestsInFlight--;
-
-            string line = request.result == UnityWebRequest.Result.Success
-                ? HyperLapCloudClient.ExtractText(request.downloadHandler.text)
-                : "";
-
-            if (string.IsNullOrEmpty(line))
-            {
-                GroqRequestDiagnostics.ObserveFailure(request, EngineerEndpoint, "RADIO");
-                Debug.LogWarning("[HyperLapManager] AI radio call failed: " + HyperLapCloudClient.DescribeFailure(request));
-                yield break;
-            }
-
-            GroqRequestDiagnostics.LogUsage(request.downloadHandler.text, EngineerEndpoint, "RADIO");
-
             TriggerDirectRadioCall(line);
-        }
+        }));
     }
 
     private void PutOnAir(string text)

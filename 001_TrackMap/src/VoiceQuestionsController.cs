@@ -1,7 +1,5 @@
-using System.Collections;
 using System.Text;
 using UnityEngine;
-using UnityEngine.Networking;
 
 /// <summary>
 /// Answers the driver's spoken questions: a transcript from VoiceInputController that is not a
@@ -10,8 +8,6 @@ using UnityEngine.Networking;
 /// </summary>
 public class VoiceQuestionsController : MonoBehaviour
 {
-    private const string EngineerEndpoint = "engineer.php";
-
     [Header("References")]
     [SerializeField] private VoiceInputController voiceInputController;
     [SerializeField] private OpponentPaceRadioController opponentPaceRadioController;
@@ -82,67 +78,32 @@ public class VoiceQuestionsController : MonoBehaviour
             return;
         }
 
-        StartCoroutine(AskEngineer(transcript.Trim()));
-    }
-
-    private IEnumerator AskEngineer(string question)
-    {
+        string question = transcript.Trim();
         FindReferences();
-
-        if (!HyperLapCloudClient.TryGetEndpoint(EngineerEndpoint, out string url))
-        {
-            Debug.LogWarning("[VoiceQuestions] Cloud endpoint unavailable.");
-            yield break;
-        }
-
-        if (GroqRequestDiagnostics.RemainingDelay(EngineerEndpoint) > 0f)
-        {
-            Debug.LogWarning("[VoiceQuestions] Engineer rate limited; try again later.");
-            yield break;
-        }
-
-        if (!HyperLapCloudClient.TryCreateChatPayload("question", BuildContext(), question, out string json, out string error))
-        {
-            Debug.LogWarning("[VoiceQuestions] Cloud access unavailable: " + error);
-            yield break;
-        }
 
         if (enableDebugLogs)
         {
             Debug.Log($"[VoiceQuestions] Asking engineer: \"{question}\"");
         }
 
-        using (UnityWebRequest request = new UnityWebRequest(url, UnityWebRequest.kHttpVerbPOST))
+        StartCoroutine(HyperLapCloudClient.AskEngineer("question", BuildContext(), question, "VOICE_QUESTION", 15, HandleAnswer));
+    }
+
+    private void HandleAnswer(string answer)
+    {
+        if (answer.Length == 0)
         {
-            request.uploadHandler = new UploadHandlerRaw(Encoding.UTF8.GetBytes(json));
-            request.downloadHandler = new DownloadHandlerBuffer();
-            request.SetRequestHeader("Content-Type", "application/json");
-            request.SetRequestHeader("Accept", "application/json");
-            request.timeout = 15;
-
-            yield return request.SendWebRequest();
-
-            string answer = request.result == UnityWebRequest.Result.Success
-                ? HyperLapCloudClient.ExtractText(request.downloadHandler.text)
-                : "";
-
-            if (string.IsNullOrEmpty(answer))
-            {
-                GroqRequestDiagnostics.ObserveFailure(request, EngineerEndpoint, "VOICE_QUESTION");
-                Debug.LogWarning("[VoiceQuestions] Engineer answer failed | Code=" + HyperLapCloudClient.DescribeFailure(request));
-                yield break;
-            }
-
-            GroqRequestDiagnostics.LogUsage(request.downloadHandler.text, EngineerEndpoint, "VOICE_QUESTION");
-            LastEngineerAnswer = answer;
-
-            if (enableDebugLogs)
-            {
-                Debug.Log($"[VoiceQuestions] ENGINEER ANSWER: \"{answer}\"");
-            }
-
-            SendAnswerToRadio(answer);
+            return;
         }
+
+        LastEngineerAnswer = answer;
+
+        if (enableDebugLogs)
+        {
+            Debug.Log($"[VoiceQuestions] ENGINEER ANSWER: \"{answer}\"");
+        }
+
+        SendAnswerToRadio(answer);
     }
 
     /// <summary>
