@@ -1048,7 +1048,8 @@ public class AppSettingsController : MonoBehaviour
     private void FinishBinding(string display)
     {
         IsWaitingForPushToTalkBinding = false;
-        previousBoundButtonPressed = false;
+        // The button that was just bound is still held, so only its next press counts.
+        previousBoundButtonPressed = true;
 
         if (buttonBindPushToTalk != null)
         {

@@ -1641,9 +1641,9 @@ public class DashboardController : MonoBehaviour
         return false;
     }
 
-    // Uses the resolved style, so a page that has not yet been laid out after a switch can still
-    // read as hidden.
-    return viewCoach.resolvedStyle.display != DisplayStyle.None;
+    // Reads the inline display that SwitchToPage sets, so the page counts as open right after a
+    // switch, before its next layout.
+    return viewCoach.style.display.value != DisplayStyle.None;
     }
 
     private VisualElement CreateTimelineItem(SessionTimelineEvent timelineEvent)

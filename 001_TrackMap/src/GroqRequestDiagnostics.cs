@@ -76,8 +76,9 @@ public static class GroqRequestDiagnostics
         {
             var response = JsonUtility.FromJson<Response>(json);
             if (response != null && !string.IsNullOrEmpty(response.model)) model = response.model;
-            // A missing usage block is skipped instead of being added as zeros to the run totals.
-            if (response == null || response.usage == null)
+            // A missing usage block is skipped instead of being added as zeros to the run totals;
+            // the serializer fills a missing block with zeros rather than null.
+            if (response == null || response.usage == null || response.usage.total_tokens <= 0)
             {
                 Debug.Log($"[Groq Usage] Source={source} | Model={model} | Usage unavailable (not counted as zero)");
                 return;

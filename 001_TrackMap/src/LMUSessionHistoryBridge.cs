@@ -429,12 +429,14 @@ public class LMUSessionHistoryBridge : MonoBehaviour
         int totalLaps = player.mTotalLaps;
         double newLapTime = player.mLastLapTime;
 
-        // A lap counts as done on either a higher lap count or a new last-lap time, since the two
-        // may not update on the same frame.
+        // A lap counts as done on a new last-lap time, or on a higher lap count when no valid time
+        // is shown, since the two may not update on the same frame.
         bool lapCountIncreased = lastTotalLaps >= 0 && totalLaps > lastTotalLaps;
         bool lapTimeChanged = IsValidTimingValue(newLapTime) && HasTimingChanged(newLapTime, lastLapTime);
 
-        if (!lapCountIncreased && !lapTimeChanged)
+        // A higher count with the previous lap's time still shown waits for the new time, so the
+        // lap is registered once, with its own time.
+        if (!lapTimeChanged && (!lapCountIncreased || IsValidTimingValue(newLapTime)))
         {
             return;
         }
@@ -481,8 +483,9 @@ public class LMUSessionHistoryBridge : MonoBehaviour
             }
         }
 
-        // Max keeps the baseline from dropping if the game reports a lower count.
-        lastTotalLaps = Mathf.Max(lastTotalLaps, totalLaps);
+        // Max keeps the baseline from dropping if the game reports a lower count, and takes in a
+        // lap registered on its time before the count rose.
+        lastTotalLaps = Mathf.Max(lapNumber, totalLaps);
         lastLapTime = newLapTime;
 
         // Synced here so sector values present at the lap change are not logged again as new

@@ -322,6 +322,8 @@ public class LicenseUIController : MonoBehaviour
         if (!dashboardScene.IsValid() || !dashboardScene.isLoaded)
         {
             Debug.LogError("[LicenseUI] Dashboard scene could not be found after loading.");
+            // The opaque overlay goes too, so the screen can be used again.
+            Destroy(transitionCanvas.gameObject);
             transitionRunning = false;
             activationRunning = false;
             SetControlsEnabled(true);
@@ -345,7 +347,7 @@ public class LicenseUIController : MonoBehaviour
             // Hides this screen's UI Toolkit panel so it doesn't show through as the overlay fades
             // out.
             root.style.opacity = 0f;
-            root.style.display = DisplayStyle.Flex;
+            root.style.display = DisplayStyle.None;
         }
 
         yield return null;

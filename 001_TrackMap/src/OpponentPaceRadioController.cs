@@ -392,7 +392,8 @@ public class OpponentPaceRadioController : MonoBehaviour
         float createdAt = Time.realtimeSinceStartup;
         yield return new WaitForSecondsRealtime(automaticCallDelaySeconds);
 
-        if (!AutomaticOpponentPaceEnabled ||
+        if (qualifyingFinishAnnounced ||
+            !AutomaticOpponentPaceEnabled ||
             !IsValidLiveState() ||
             raceContextController.playerCompletedLaps != completedLap ||
             Time.realtimeSinceStartup - createdAt > automaticCallMaximumAgeSeconds)

@@ -89,9 +89,12 @@ public sealed class OverlayCommandServer : IDisposable
 
                 while (pipe.IsConnected && !cancellation.IsCancellationRequested)
                 {
-                    if (outgoing.TryDequeue(out string command))
+                    // A command leaves the queue only once written, so one that meets a dropped
+                    // overlay goes to the next connection.
+                    if (outgoing.TryPeek(out string command))
                     {
                         await writer.WriteLineAsync(command);
+                        outgoing.TryDequeue(out _);
                     }
                     else
                     {

@@ -65,9 +65,12 @@ public sealed class OverlayPipeServer : IDisposable
                         PipeTransmissionMode.Byte,
                         PipeOptions.Asynchronous);
 
-                // Dispose does not close this pipe, so a loop still waiting here only stops once a
-                // client connects.
-                await pipe.WaitForConnectionAsync();
+                // Dispose cancels the token, which closes this pipe and ends a wait for a client by
+                // throwing, so the pipe name is freed.
+                using (cancellation.Token.Register(pipe.Dispose))
+                {
+                    await pipe.WaitForConnectionAsync();
+                }
 
                 if (cancellation.IsCancellationRequested)
                 {

@@ -1194,9 +1194,7 @@ public class RaceRadioEvents : MonoBehaviour
         bool raceSession = scoring.mSession >= 10 && scoring.mSession <= 13;
 
         if (!raceSession ||
-            scoring.mGamePhase != 5 ||
             player.mInPits != 0 ||
-            player.mPitState == 1 ||
             lmuDataReader == null)
         {
             return;
@@ -1206,6 +1204,15 @@ public class RaceRadioEvents : MonoBehaviour
 
         if (currentFuel <= 0f)
             return;
+
+        // A crossing under yellow or with a pit request gives no call, but the next lap is
+        // measured from its fuel.
+        if (scoring.mGamePhase != 5 ||
+            player.mPitState == 1)
+        {
+            fuelAtPreviousFinishLine = currentFuel;
+            return;
+        }
 
         // Prefer the FuelStrategyTracker estimate when it is reliable.
         if (fuelStrategyTracker == null)
@@ -2314,7 +2321,7 @@ if (raceEndScoring.mSession >= 10 && raceEndScoring.mSession <= 13)
             return;
         }
 
-        RequestLocalEventCall(GetFriendlyClassName(fasterClass) + ", " + currentGapSeconds.ToString("F1") + " back.", new RadioEvent(
+        RequestLocalEventCall(GetFriendlyClassName(fasterClass) + ", " + currentGapSeconds.ToString("F1", CultureInfo.InvariantCulture) + " back.", new RadioEvent(
             "MULTICLASS_TRAFFIC_APPROACHING",
             RadioCategory.Traffic, RadioUrgency.Critical,
             ""

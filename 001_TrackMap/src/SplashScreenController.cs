@@ -295,10 +295,10 @@ public class SplashScreenController : MonoBehaviour
 
     private System.Collections.IEnumerator PlaySplashSequence()
     {
+        // Without the logo the pieces stay blank; the sequence still runs so the splash fades out.
         if (hyperLapLogo == null)
         {
             Debug.LogError("[Splash] HyperLap logo is missing.");
-            yield break;
         }
 
         yield return new WaitForSecondsRealtime(startDelay);

@@ -99,6 +99,7 @@ public class TipsManager : MonoBehaviour
     private float fallbackThrottleReapplyDistance;
 
     private int lastObservedCompletedLap = -1;
+    private bool currentLapObservedFromStart;
     private string lastObservedTrackName = "";
 
     public static TipsManager Instance { get; private set; }
@@ -226,6 +227,7 @@ public class TipsManager : MonoBehaviour
         if (lastObservedCompletedLap < 0)
         {
             lastObservedCompletedLap = completedLaps;
+            currentLapObservedFromStart = false;
         }
 
         // A drop in the completed-lap count is taken as a new session. The best passages are
@@ -243,6 +245,7 @@ public class TipsManager : MonoBehaviour
             // are not mixed with the new lap.
             FinalizeFallbackLap();
             lastObservedCompletedLap = completedLaps;
+            currentLapObservedFromStart = true;
         }
 
         // Database turns and automatic fallback never run in the same frame. Once a layout is
@@ -737,9 +740,10 @@ public class TipsManager : MonoBehaviour
                     b.brakeStartDistanceMeters);
             });
 
-        // The learned map is built once, from the first qualifying lap, and is only replaced after
-        // ResetAllAnalysis clears it. Later laps are only matched against it.
-        if (!HasLearnedCornerMap)
+        // The learned map is built once, from the first qualifying lap driven from its start, and
+        // is only replaced after ResetAllAnalysis clears it. Later laps are only matched against
+        // it; the lap joined part-way at startup misses corners and is not learned from.
+        if (!HasLearnedCornerMap && currentLapObservedFromStart)
         {
             fallbackCorners.Clear();
 
@@ -825,7 +829,10 @@ public class TipsManager : MonoBehaviour
             // numbers that follow.
             learnedTurn.turnNumber = i + 1;
             learnedTurn.turnName = $"Turn {i + 1}";
-            learnedTurn.startDistanceMeters = passage.zoneStartDistanceMeters;
+            // The zone opens before the learned brake point, as the fallback zones do, so an
+            // earlier brake point and the speed before braking fall inside it.
+            learnedTurn.startDistanceMeters = passage.zoneStartDistanceMeters -
+                Mathf.Max(30.0f, fallbackCornerMatchDistanceMeters * 0.5f);
             learnedTurn.endDistanceMeters = passage.zoneEndDistanceMeters;
 
             learnedTurns.Add(learnedTurn);
@@ -927,7 +934,10 @@ public class TipsManager : MonoBehaviour
         analysis.exitSpeedKmh = runtime.exitSpeedKmh;
 
         analysis.peakBrakeInput = runtime.peakBrakeInput;
-        analysis.throttleReapplyDistanceMeters = runtime.throttleReapplyDistanceMeters;
+        // Throttle not reapplied inside the zone came at its end or later, not at its entry.
+        analysis.throttleReapplyDistanceMeters = runtime.throttleReapplied
+            ? runtime.throttleReapplyDistanceMeters
+            : zoneEnd;
 
         analysis.cameFromTrackDatabase = fromDatabase;
 

@@ -159,8 +159,11 @@ public class VoiceInputController : MonoBehaviour
         }
 
         // Read the position before Microphone.End, because it is the count of samples actually
-        // captured and bounds the trim below.
-        var position = Microphone.GetPosition(activeMicrophoneDevice);
+        // captured and bounds the trim below. A capture that already stopped by itself at the
+        // maximum length filled the whole clip.
+        var position = Microphone.IsRecording(activeMicrophoneDevice)
+            ? Microphone.GetPosition(activeMicrophoneDevice)
+            : recordingClip.samples;
 
         Microphone.End(activeMicrophoneDevice);
 
@@ -171,14 +174,16 @@ public class VoiceInputController : MonoBehaviour
         if (position <= 0)
         {
             Debug.LogWarning("[VoiceInput] Recording contained no audio.");
+            Destroy(recordingClip);
             recordingClip = null;
             return;
         }
 
         AudioClip trimmedClip = TrimAudioClip(recordingClip, position);
 
-        // The source clip is dropped here and trimmedClip is destroyed after conversion. Both
-        // happen before the upload, so no AudioClip outlives this call.
+        // The source clip is destroyed here and trimmedClip after conversion. Both happen before
+        // the upload, so no AudioClip outlives this call.
+        Destroy(recordingClip);
         recordingClip = null;
 
         if (trimmedClip == null)

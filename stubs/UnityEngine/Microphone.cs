@@ -35,14 +35,17 @@ namespace UnityEngine
             return clip;
         }
 
-        public static bool IsRecording(string deviceName) => recordingClip != null && recordingDevice == (deviceName ?? "");
+        /// <summary>A recording that does not loop stops by itself once its clip is full.</summary>
+        public static bool IsRecording(string deviceName) =>
+            recordingClip != null && recordingDevice == (deviceName ?? "") && (recordingLoops || Written < recordingClip.samples);
 
-        /// <summary>The sample the device is writing now.</summary>
+        private static int Written => (int)((Time.realtimeSinceStartup - recordingStart) * recordingClip.frequency);
+
+        /// <summary>The sample the device is writing now; 0 when it is not recording.</summary>
         public static int GetPosition(string deviceName)
         {
             if (!IsRecording(deviceName)) return 0;
-            int written = (int)((Time.realtimeSinceStartup - recordingStart) * recordingClip.frequency);
-            return recordingLoops ? written % recordingClip.samples : Math.Min(written, recordingClip.samples);
+            return recordingLoops ? Written % recordingClip.samples : Written;
         }
 
         public static void End(string deviceName)

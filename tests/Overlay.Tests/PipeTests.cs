@@ -8,8 +8,7 @@ namespace HyperLapsOverlay.Tests;
 
 /// <summary>
 /// 001's servers and the overlay's clients on the real pipe names (one class, so never two at
-/// once). Every server here gets a client before it is disposed: a telemetry server disposed while
-/// still waiting would keep the pipe name.
+/// once).
 /// </summary>
 public sealed class PipeTests : IDisposable
 {
@@ -62,12 +61,19 @@ public sealed class PipeTests : IDisposable
         server.SendCommand(" EXIT_EDIT_MODE ");
         server.SendCommand("RESET_LAYOUT");
 
-        using var client = Commands();
-        await Until(() => commands.Count == 3);
-        server.SendCommand("ENTER_EDIT_MODE");
-        await Until(() => commands.Count == 4);
+        using (var client = Commands())
+        {
+            await Until(() => commands.Count == 3);
+            server.SendCommand("ENTER_EDIT_MODE");
+            await Until(() => commands.Count == 4);
+        }
 
-        Assert.Equal(["ENTER_EDIT_MODE", "EXIT_EDIT_MODE", "RESET_LAYOUT", "ENTER_EDIT_MODE"], commands);
+        // The overlay restarts; a command sent before the server has seen the drop still arrives.
+        server.SendCommand("RESET_LAYOUT");
+        using var next = Commands();
+        await Until(() => commands.Count == 5);
+
+        Assert.Equal(["ENTER_EDIT_MODE", "EXIT_EDIT_MODE", "RESET_LAYOUT", "ENTER_EDIT_MODE", "RESET_LAYOUT"], commands);
     }
 
     [Fact]

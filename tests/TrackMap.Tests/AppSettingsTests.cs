@@ -35,10 +35,13 @@ namespace TrackMap.Tests
 
                 Commands.Click("ButtonBindPushToTalk");
                 Assert.Equal("Press a button...", app.Text("LabelPushToTalkBinding"));
-                Commands.Key("Space");
-                app.Frames(2);
+                Devices.HoldKey(KeyCode.Space);
+                app.Frames(3);
+                Devices.ReleaseKey(KeyCode.Space);
+                app.Frames(1);
                 Assert.Equal("Keyboard - Space", app.Text("LabelPushToTalkBinding"));
                 Assert.Equal("Bound to Keyboard - Space.", app.Text("LabelPushToTalkStatus"));
+                Assert.Empty(events);
 
                 Commands.Key("Space");
                 app.Frames(2);

@@ -61,6 +61,24 @@ namespace TrackMap.Tests
         }
 
         [Fact]
+        public void LapAfterACrossingUnderYellowIsMeasuredFromThatCrossing()
+        {
+            using (var app = new AppHarness())
+            {
+                // Energy stays level, so only the estimate at the line can speak; lap 2 is crossed
+                // under full-course yellow and 3 L go every lap, enough for the 15 laps left.
+                string[] race = Race(19, "60,1", "57,1", "54,1", "51,1", "48,1");
+                race[7] = "4,,6,,,,,,2,0,54,1";
+                race[10] = "6,,5,,,,,,3,0,51,1";
+                app.Replay(race);
+                app.Load("Dashboard");
+                app.RunTo(10);
+
+                Assert.Empty(app.Radio);
+            }
+        }
+
+        [Fact]
         public void OpponentPaceFastestLapAndQualifyingFinishAreCalled()
         {
             using (var app = new AppHarness())

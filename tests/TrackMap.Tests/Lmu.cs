@@ -53,14 +53,14 @@ namespace TrackMap.Tests
         /// </summary>
         public static void WriteMas(string path, params (string name, byte[] data, bool compress)[] entries)
         {
-            var table = new byte[entries.Length * 256 + 8];
+            var table = new byte[entries.Length * 256];
             var body = new MemoryStream();
             for (int i = 0; i < entries.Length; i++)
             {
                 byte[] stored = entries[i].compress ? ZlibStream.CompressBuffer(entries[i].data) : entries[i].data;
                 Encoding.ASCII.GetBytes(entries[i].name).CopyTo(table, i * 256 + 16);
                 BitConverter.GetBytes(entries[i].data.Length).CopyTo(table, i * 256 + 252);
-                BitConverter.GetBytes(stored.Length).CopyTo(table, i * 256 + 260);
+                BitConverter.GetBytes(stored.Length).CopyTo(table, i * 256 + 248);
                 body.Write(stored, 0, stored.Length);
             }
             for (int i = 0; i < table.Length; i++) table[i] ^= (byte)((ulong)i >> (i & 63));

@@ -22,9 +22,10 @@ namespace TrackMap.Tests
         {
             using (var app = new AppHarness())
             {
+                // Lap 1's time shows before its lap count, lap 2's after it.
                 app.Replay(Header, Start,
-                    "2,,,,,,,,,30", "3,,,,,,,,,,65", "4,,,,,,,1,100",
-                    "5,,,,,,,,,29", "6,,,,,,,,,,63", "7,,,,,,,2,98",
+                    "2,,,,,,,,,30", "3,,,,,,,,,,65", "4,,,,,,,,100", "4.5,,,,,,,1",
+                    "5,,,,,,,,,29", "6,,,,,,,,,,63", "7,,,,,,,2", "7.5,,,,,,,,98",
                     "8,,,,,,,,,,,1", "9,,,,,,,,,,,0", "10,,0");
                 app.Load("Dashboard");
                 app.Frames(1);

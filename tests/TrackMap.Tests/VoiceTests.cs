@@ -60,6 +60,14 @@ namespace TrackMap.Tests
                 Assert.True(app.Logged("[VoiceInput] TRANSCRIPT: \"what is the gap to the car ahead\""));
                 Assert.True(app.Logged("[AudioSource] Voice plays SoundIN"));
                 Assert.True(app.Logged("[AudioSource] Voice plays SoundOUT"));
+
+                // Held past the 30 s maximum, the capture ends by itself and is still sent whole.
+                transcript = null;
+                Commands.Key("P");
+                app.Frames(31 * 60);
+                Commands.Key("P");
+                app.Until(() => transcript != null);
+                Assert.Equal("what is the gap to the car ahead", transcript);
             }
         }
 
