@@ -348,7 +348,7 @@ public class RaceRadioEvents : MonoBehaviour
 
         bool nearStartFinishTrigger = justBeforeStartFinish || isWithin350m;
 
-        // === FIRST: Send pre-green call at normal 350m trigger, before GamePhase 5 ===
+        // Send pre-green call at normal 350m trigger, before GamePhase 5.
         if (enableRaceStartCall && raceStartArmed && !raceStartCallSent && gamePhase == 3 && nearStartFinishTrigger)
         {
             raceStartCallSent = true;
@@ -362,7 +362,7 @@ public class RaceRadioEvents : MonoBehaviour
             TriggerRaceStartCall();
         }
 
-        // === SECOND: Fallback only if we missed the normal 350m trigger ===
+        // Fallback only if we missed the normal 350m trigger.
         if (enableRaceStartCall && !raceStartCallSent && raceStartArmed && gamePhase == 5)
         {
             raceStartCallSent = true;
