@@ -341,12 +341,12 @@ public class RaceRadioEvents : MonoBehaviour
         float metersFromStartFinishLine = trackLength - lapDist;
 
         // Remaining metres to start/finish, checked on every scoring update.
-        bool isWithin350m = lapDist >= 0f &&
-                            trackLength > 500f &&
-                            metersFromStartFinishLine >= 0f &&
-                            metersFromStartFinishLine <= raceStartCallDistance;
+        bool isWithinRaceStartCallDistance = lapDist >= 0f &&
+                                             trackLength > 500f &&
+                                             metersFromStartFinishLine >= 0f &&
+                                             metersFromStartFinishLine <= raceStartCallDistance;
 
-        bool nearStartFinishTrigger = justBeforeStartFinish || isWithin350m;
+        bool nearStartFinishTrigger = justBeforeStartFinish || isWithinRaceStartCallDistance;
 
         // Send pre-green call at normal 350m trigger, before GamePhase 5.
         if (enableRaceStartCall && raceStartArmed && !raceStartCallSent && gamePhase == 3 && nearStartFinishTrigger)
@@ -1230,7 +1230,7 @@ public class RaceRadioEvents : MonoBehaviour
                 fuelStrategyTracker.EstimatedFuelLapsRemaining,
                 fuelStrategyTracker.EstimatedLapsRemaining,
                 fuelStrategyTracker.EstimatedFuelLapsRemaining >=
-                (float)fuelStrategyTracker.EstimatedLapsRemaining +
+                fuelStrategyTracker.EstimatedLapsRemaining +
                 Mathf.Max(0f, fuelReserveLaps),
                 "FuelStrategyTracker");
         }
