@@ -135,7 +135,7 @@ public class RaceAlertUIController : MonoBehaviour
         }
 
         // Only game phase 6 is treated as a yellow; any other phase clears the alert.
-        bool yellowNow = lmuDataReader.LatestScoring.mGamePhase == 6;
+        bool yellowNow = lmuDataReader.LatestScoring.mGamePhase == (byte)LMUDataReader.GamePhase.FullCourseYellow;
 
         ProcessYellowFlagState(yellowNow);
     }
