@@ -320,9 +320,9 @@ public class PracticeCoachController : MonoBehaviour
 
         // Game phases 7, 8 and 9 block coaching, and the lap-summary check excludes the same
         // values.
-        if (scoring.mGamePhase == 7 ||
-            scoring.mGamePhase == 8 ||
-            scoring.mGamePhase == 9)
+        if (scoring.mGamePhase == (byte)LMUDataReader.GamePhase.SessionStopped ||
+            scoring.mGamePhase == (byte)LMUDataReader.GamePhase.SessionOver ||
+            scoring.mGamePhase == (byte)LMUDataReader.GamePhase.Paused)
         {
             return false;
         }
@@ -347,9 +347,9 @@ public class PracticeCoachController : MonoBehaviour
         if (!scoring.mInRealtime)
             return false;
 
-        if (scoring.mGamePhase == 7 ||
-            scoring.mGamePhase == 8 ||
-            scoring.mGamePhase == 9)
+        if (scoring.mGamePhase == (byte)LMUDataReader.GamePhase.SessionStopped ||
+            scoring.mGamePhase == (byte)LMUDataReader.GamePhase.SessionOver ||
+            scoring.mGamePhase == (byte)LMUDataReader.GamePhase.Paused)
         {
             return false;
         }
