@@ -312,10 +312,7 @@ public class PracticeCoachController : MonoBehaviour
             return false;
 
         // Pas coachen als de sessie echt actief is.
-        bool validPhase =
-            scoring.mInRealtime;
-
-        if (!validPhase)
+        if (!scoring.mInRealtime)
             return false;
 
         // Game phases 7, 8 and 9 block coaching, and the lap-summary check excludes the same
@@ -1607,11 +1604,8 @@ public class PracticeCoachController : MonoBehaviour
 
         if (lmuDataReader != null)
         {
-            var scoring =
-                lmuDataReader.LatestScoring;
-
             trackLength =
-                scoring.mTrackLength;
+                lmuDataReader.LatestScoring.mTrackLength;
         }
 
         float delta =
