@@ -312,17 +312,14 @@ public class PracticeCoachController : MonoBehaviour
             return false;
 
         // Pas coachen als de sessie echt actief is.
-        bool validPhase =
-            scoring.mInRealtime;
-
-        if (!validPhase)
+        if (!scoring.mInRealtime)
             return false;
 
         // Game phases 7, 8 and 9 block coaching, and the lap-summary check excludes the same
         // values.
-        if (scoring.mGamePhase == 7 ||
-            scoring.mGamePhase == 8 ||
-            scoring.mGamePhase == 9)
+        if (scoring.mGamePhase == (byte)LMUDataReader.GamePhase.SessionStopped ||
+            scoring.mGamePhase == (byte)LMUDataReader.GamePhase.SessionOver ||
+            scoring.mGamePhase == (byte)LMUDataReader.GamePhase.Paused)
         {
             return false;
         }
@@ -347,9 +344,9 @@ public class PracticeCoachController : MonoBehaviour
         if (!scoring.mInRealtime)
             return false;
 
-        if (scoring.mGamePhase == 7 ||
-            scoring.mGamePhase == 8 ||
-            scoring.mGamePhase == 9)
+        if (scoring.mGamePhase == (byte)LMUDataReader.GamePhase.SessionStopped ||
+            scoring.mGamePhase == (byte)LMUDataReader.GamePhase.SessionOver ||
+            scoring.mGamePhase == (byte)LMUDataReader.GamePhase.Paused)
         {
             return false;
         }
@@ -1607,11 +1604,8 @@ public class PracticeCoachController : MonoBehaviour
 
         if (lmuDataReader != null)
         {
-            var scoring =
-                lmuDataReader.LatestScoring;
-
             trackLength =
-                scoring.mTrackLength;
+                lmuDataReader.LatestScoring.mTrackLength;
         }
 
         float delta =
