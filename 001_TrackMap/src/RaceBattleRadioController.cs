@@ -957,9 +957,9 @@ public class RaceBattleRadioController : MonoBehaviour
         bool positionGained = pendingPositionGained;
         string message = BuildPositionChangeMessage(positionGained, confirmedPosition);
 
-        RadioPriorityManager rpm = RadioPriorityManager.Instance;
+        RadioPriorityManager priorityManager = RadioPriorityManager.Instance;
 
-        if (rpm != null)
+        if (priorityManager != null)
         {
             if (enableDebugLogs)
             {
@@ -970,7 +970,7 @@ public class RaceBattleRadioController : MonoBehaviour
                     $"Text=\"{message}\"");
             }
 
-            rpm.RequestDirectCall(
+            priorityManager.RequestDirectCall(
                 message,
                 RadioPriority.Important,
                 positionGained ? "POSITION_GAINED" : "POSITION_LOST",
@@ -1164,13 +1164,13 @@ public class RaceBattleRadioController : MonoBehaviour
 
     private void RequestBattleDirectCall(string text, string source)
     {
-        RadioPriorityManager rpm = RadioPriorityManager.Instance;
+        RadioPriorityManager priorityManager = RadioPriorityManager.Instance;
 
-        if (rpm != null)
+        if (priorityManager != null)
         {
             // Battle calls go through the priority manager at Normal priority with no validity
             // check. hyperLapManager is used only when there is no manager.
-            rpm.RequestDirectCall(text, RadioPriority.Normal, source, null);
+            priorityManager.RequestDirectCall(text, RadioPriority.Normal, source, null);
             return;
         }
 
