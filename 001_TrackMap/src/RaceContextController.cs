@@ -186,7 +186,7 @@ public class RaceContextController : MonoBehaviour
 
         // LMU specifiek: 5 = Green Flag.
         isGreenFlag =
-            gamePhase == 5;
+            gamePhase == (byte)LMUDataReader.GamePhase.GreenFlag;
 
         playerVehicleId =
             player.mID;
@@ -1114,34 +1114,34 @@ public class RaceContextController : MonoBehaviour
     {
         switch (phase)
         {
-            case 0:
+            case (byte)LMUDataReader.GamePhase.BeforeSession:
                 return "Before session";
 
-            case 1:
+            case (byte)LMUDataReader.GamePhase.Reconnaissance:
                 return "Reconnaissance";
 
-            case 2:
+            case (byte)LMUDataReader.GamePhase.GridWalk:
                 return "Grid walk";
 
-            case 3:
+            case (byte)LMUDataReader.GamePhase.FormationLap:
                 return "Formation lap";
 
-            case 4:
+            case (byte)LMUDataReader.GamePhase.StartingLights:
                 return "Starting lights";
 
-            case 5:
+            case (byte)LMUDataReader.GamePhase.GreenFlag:
                 return "Green flag";
 
-            case 6:
+            case (byte)LMUDataReader.GamePhase.FullCourseYellow:
                 return "Full course yellow";
 
-            case 7:
+            case (byte)LMUDataReader.GamePhase.SessionStopped:
                 return "Session stopped";
 
-            case 8:
+            case (byte)LMUDataReader.GamePhase.SessionOver:
                 return "Session over";
 
-            case 9:
+            case (byte)LMUDataReader.GamePhase.Paused:
                 return "Paused";
 
             default:
