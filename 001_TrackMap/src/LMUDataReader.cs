@@ -808,12 +808,12 @@ public class LMUDataReader : MonoBehaviour
             return -1;
         }
 
-        if (accessorTelemetry.Capacity < 16)
+        if (accessorTelemetry.Capacity < TELEMETRY_HEADER_SIZE)
         {
             return -1;
         }
 
-        int numVehicles = accessorTelemetry.ReadInt32(12);
+        int numVehicles = accessorTelemetry.ReadInt32(TELEMETRY_NUM_VEHICLES_OFFSET);
 
         // A bad count is clamped to 64 rather than rejected, so the loop still scans every slot
         // the map can hold; the capacity check below stops it at the end of the map.
@@ -825,7 +825,7 @@ public class LMUDataReader : MonoBehaviour
         for (int i = 0; i < numVehicles; i++)
         {
             // Slot i starts after the 16-byte header at 16 + i * 1888, e.g. slot 2 at 3792.
-            long vehicleBase = 16 + i * TELEMETRY_VEHICLE_SIZE;
+            long vehicleBase = TELEMETRY_HEADER_SIZE + i * TELEMETRY_VEHICLE_SIZE;
 
             // Only the 4-byte ID has to fit here; ReadTelemetryVehicle checks the full 1888-byte
             // slot on its own.
@@ -854,7 +854,7 @@ public class LMUDataReader : MonoBehaviour
     /// </summary>
     private TelemetryDataFlat ReadTelemetryVehicle(int vehicleIndex)
     {
-        long b = 16
+        long b = TELEMETRY_HEADER_SIZE
             + vehicleIndex * TELEMETRY_VEHICLE_SIZE;
 
         // Throws instead of returning a partial record; the exception reaches Update's catch,
@@ -1043,7 +1043,7 @@ public class LMUDataReader : MonoBehaviour
 
         // rF2ScoringInfo starts at rF2SharedMemoryMapHeader offset 12.
         // Header: int bytesUpdatedHint at 0, localVersionAge at 4, size 12.
-        long scoringOffset = 12;
+        long scoringOffset = SCORING_HEADER_SIZE;
 
         // The info block spans bytes 12 to 560; a smaller map throws and triggers a reconnect
         // through Update.
