@@ -300,7 +300,7 @@ public class LMUDataReader : MonoBehaviour
         public byte mElectricBoostMotorState;
 
         // ------------------------------------------------------------
-        // NEW TELEMETRY FIELDS
+        // TELEMETRY FIELDS
         // Added for future AI Renderer / energy / temperature systems.
         // Existing variables and Gets remain unchanged.
         // ------------------------------------------------------------
