@@ -681,14 +681,14 @@ public class LMUDataReader : MonoBehaviour
 
             if (Time.frameCount % 120 == 0)
             {
-                TelemetryDataFlat tt = LatestTelemetry;
+                TelemetryDataFlat tyreLog = LatestTelemetry;
 
                 Debug.Log(
                     $"[LMU Tyres] " +
-                    $"FL {tt.frontLeft.tyreCarcassTempC:F1}C {tt.frontLeft.tyrePressurePsi:F1}psi WearRaw={tt.frontLeft.tyreWearRaw:F3} Brake={tt.frontLeft.brakeTemperatureC:F0}C | " +
-                    $"FR {tt.frontRight.tyreCarcassTempC:F1}C {tt.frontRight.tyrePressurePsi:F1}psi WearRaw={tt.frontRight.tyreWearRaw:F3} Brake={tt.frontRight.brakeTemperatureC:F0}C | " +
-                    $"RL {tt.rearLeft.tyreCarcassTempC:F1}C {tt.rearLeft.tyrePressurePsi:F1}psi WearRaw={tt.rearLeft.tyreWearRaw:F3} Brake={tt.rearLeft.brakeTemperatureC:F0}C | " +
-                    $"RR {tt.rearRight.tyreCarcassTempC:F1}C {tt.rearRight.tyrePressurePsi:F1}psi WearRaw={tt.rearRight.tyreWearRaw:F3} Brake={tt.rearRight.brakeTemperatureC:F0}C"
+                    $"FL {tyreLog.frontLeft.tyreCarcassTempC:F1}C {tyreLog.frontLeft.tyrePressurePsi:F1}psi WearRaw={tyreLog.frontLeft.tyreWearRaw:F3} Brake={tyreLog.frontLeft.brakeTemperatureC:F0}C | " +
+                    $"FR {tyreLog.frontRight.tyreCarcassTempC:F1}C {tyreLog.frontRight.tyrePressurePsi:F1}psi WearRaw={tyreLog.frontRight.tyreWearRaw:F3} Brake={tyreLog.frontRight.brakeTemperatureC:F0}C | " +
+                    $"RL {tyreLog.rearLeft.tyreCarcassTempC:F1}C {tyreLog.rearLeft.tyrePressurePsi:F1}psi WearRaw={tyreLog.rearLeft.tyreWearRaw:F3} Brake={tyreLog.rearLeft.brakeTemperatureC:F0}C | " +
+                    $"RR {tyreLog.rearRight.tyreCarcassTempC:F1}C {tyreLog.rearRight.tyrePressurePsi:F1}psi WearRaw={tyreLog.rearRight.tyreWearRaw:F3} Brake={tyreLog.rearRight.brakeTemperatureC:F0}C"
                 );
 
                 Debug.Log(
