@@ -371,11 +371,11 @@ public class VoiceInputController : MonoBehaviour
             // Bytes 28-31 of the header hold the byte rate (sampleRate * channels * 2), so data
             // bytes divided by it give seconds. Example: 16000 Hz mono gives 32000 bytes/s, and
             // 96000 data bytes report 3.00 s.
-            var uploadedSeconds = wavData.Length >= 44
+            var byteRate = wavData.Length >= 44
                 ? BitConverter.ToInt32(wavData, 28)
                 : 0;
-            var uploadedAudioSeconds = uploadedSeconds > 0
-                ? Mathf.Max(0f, (wavData.Length - 44) / (float)uploadedSeconds)
+            var uploadedAudioSeconds = byteRate > 0
+                ? Mathf.Max(0f, (wavData.Length - 44) / (float)byteRate)
                 : 0f;
 
             Debug.Log(
@@ -475,7 +475,7 @@ public class VoiceInputController : MonoBehaviour
         WriteInt16(wavData, ref position, 1);
         WriteInt16(wavData, ref position, (short)channels);
         WriteInt32(wavData, ref position, sampleRate);
-        // The byte rate written here is read back as uploadedSeconds after the upload.
+        // The byte rate written here is read back as byteRate after the upload.
         WriteInt32(wavData, ref position, sampleRate * channels * 2);
         WriteInt16(wavData, ref position, (short)(channels * 2));
         WriteInt16(wavData, ref position, 16);
