@@ -414,18 +414,18 @@ public class SplashScreenController : MonoBehaviour
             yield break;
         }
 
-        float duration = 0.16f;
-        // Ramps up to 0.13 alpha over 'half' (0.055 s), then fades out over 'duration' (0.16 s),
-        // about 0.215 s in total.
-        float half = 0.055f;
+        float fadeOutDuration = 0.16f;
+        // Ramps up to 0.13 alpha over 'fadeInDuration' (0.055 s), then fades out over
+        // 'fadeOutDuration' (0.16 s), about 0.215 s in total.
+        float fadeInDuration = 0.055f;
 
         float elapsed = 0f;
 
-        while (elapsed < half)
+        while (elapsed < fadeInDuration)
         {
             elapsed += Time.unscaledDeltaTime;
 
-            float t = Mathf.Clamp01(elapsed / half);
+            float t = Mathf.Clamp01(elapsed / fadeInDuration);
             Color color = flashImage.color;
             color.a = Mathf.Lerp(0f, 0.13f, t);
             flashImage.color = color;
@@ -435,11 +435,11 @@ public class SplashScreenController : MonoBehaviour
 
         elapsed = 0f;
 
-        while (elapsed < duration)
+        while (elapsed < fadeOutDuration)
         {
             elapsed += Time.unscaledDeltaTime;
 
-            float t = Mathf.Clamp01(elapsed / duration);
+            float t = Mathf.Clamp01(elapsed / fadeOutDuration);
             Color color = flashImage.color;
             color.a = Mathf.Lerp(0.13f, 0f, t);
             flashImage.color = color;
