@@ -212,8 +212,7 @@ namespace HyperLap.Overlay.TrackMap
 
             try
             {
-                var demoTrack = LoadCandidate(demoTrackName, candidate);
-                DemoTrack = demoTrack;
+                DemoTrack = LoadCandidate(demoTrackName, candidate);
                 DemoTrackMasFile = candidate.MasPath;
                 DemoTrackAiwName = candidate.AiwFilename;
 
@@ -274,8 +273,7 @@ namespace HyperLap.Overlay.TrackMap
 
             try
             {
-                var loaded = LoadCandidate(telemetryTrackName, candidate);
-                LoadedTrack = loaded;
+                LoadedTrack = LoadCandidate(telemetryTrackName, candidate);
                 LoadedTrackName = telemetryTrackName;
                 LoadedMasFile = candidate.MasPath;
                 LoadedAiwName = candidate.AiwFilename;
@@ -317,8 +315,8 @@ namespace HyperLap.Overlay.TrackMap
             var aiwBytes = mas.ExtractBytes(entry);
             // The parser reads from a path, so the extracted bytes are written to a cache file
             // first.
-            var tempPath = WriteAiwCacheFile(trackName, candidate.AiwFilename, aiwBytes);
-            var trackData = AiwTrackParser.ParseFile(tempPath);
+            var cachePath = WriteAiwCacheFile(trackName, candidate.AiwFilename, aiwBytes);
+            var trackData = AiwTrackParser.ParseFile(cachePath);
 
             if (trackData is null ||
                 trackData.mainTrackPoints is null ||
@@ -754,17 +752,17 @@ namespace HyperLap.Overlay.TrackMap
             }
 
             var invalid = Path.GetInvalidFileNameChars();
-            var builder = value.ToCharArray();
+            var chars = value.ToCharArray();
 
-            for (var i = 0; i < builder.Length; i++)
+            for (var i = 0; i < chars.Length; i++)
             {
-                if (invalid.Contains(builder[i]))
+                if (invalid.Contains(chars[i]))
                 {
-                    builder[i] = '_';
+                    chars[i] = '_';
                 }
             }
 
-            return new string(builder);
+            return new string(chars);
         }
 
         private sealed class LocationCandidate
