@@ -399,14 +399,14 @@ public sealed class TrackMapControl : FrameworkElement
 
         foreach (var state in vehicles.Values)
         {
-            var p = WorldToMap(state.CurrentX, state.CurrentZ);
+            var center = WorldToMap(state.CurrentX, state.CurrentZ);
             var radius = state.IsPlayer ? PLAYER_RADIUS : VEHICLE_RADIUS;
             var brush = GetVehicleBrush(state);
 
             drawingContext.DrawEllipse(
                 brush,
                 null,
-                p,
+                center,
                 radius,
                 radius);
 
@@ -432,8 +432,8 @@ public sealed class TrackMapControl : FrameworkElement
 
             // Offset by half the text size so the number is centred on the dot.
             var textPoint = new Point(
-                p.X - (formattedText.Width / 2.0),
-                p.Y - (formattedText.Height / 2.0));
+                center.X - (formattedText.Width / 2.0),
+                center.Y - (formattedText.Height / 2.0));
 
             drawingContext.DrawText(formattedText, textPoint);
         }
