@@ -308,7 +308,9 @@ public class RaceRadioEvents : MonoBehaviour
         // Reset only outside the pre-green GamePhases.
         // Phase 3 = LMU starting-lights/formation/countdown.
         // Do NOT reset while 3; otherwise the position trigger never survives to Phase 5.
-        if (gamePhase == 0 || gamePhase == 1 || gamePhase == 2)
+        if (gamePhase == (byte)LMUDataReader.GamePhase.BeforeSession ||
+            gamePhase == (byte)LMUDataReader.GamePhase.Reconnaissance ||
+            gamePhase == (byte)LMUDataReader.GamePhase.GridWalk)
         {
             raceStartCallSent = false;
             raceStartArmed = false;
@@ -316,7 +318,7 @@ public class RaceRadioEvents : MonoBehaviour
 
         // Arm once during the real LMU starting-lights phase.
         // This is the first confirmed good pre-green window: GamePhase 3.
-        if (gamePhase == 3 && !raceStartCallSent && !raceStartArmed)
+        if (gamePhase == (byte)LMUDataReader.GamePhase.FormationLap && !raceStartCallSent && !raceStartArmed)
         {
             raceStartArmed = true;
             Debug.Log("[Race Start] Formation detected - start call ARMED.");
@@ -349,7 +351,7 @@ public class RaceRadioEvents : MonoBehaviour
         bool nearStartFinishTrigger = justBeforeStartFinish || isWithinRaceStartCallDistance;
 
         // Send pre-green call at normal 350m trigger, before GamePhase 5.
-        if (enableRaceStartCall && raceStartArmed && !raceStartCallSent && gamePhase == 3 && nearStartFinishTrigger)
+        if (enableRaceStartCall && raceStartArmed && !raceStartCallSent && gamePhase == (byte)LMUDataReader.GamePhase.FormationLap && nearStartFinishTrigger)
         {
             raceStartCallSent = true;
             raceStartArmed = false;
@@ -363,7 +365,7 @@ public class RaceRadioEvents : MonoBehaviour
         }
 
         // Fallback only if we missed the normal 350m trigger.
-        if (enableRaceStartCall && !raceStartCallSent && raceStartArmed && gamePhase == 5)
+        if (enableRaceStartCall && !raceStartCallSent && raceStartArmed && gamePhase == (byte)LMUDataReader.GamePhase.GreenFlag)
         {
             raceStartCallSent = true;
             raceStartArmed = false;
@@ -429,7 +431,7 @@ public class RaceRadioEvents : MonoBehaviour
 
         // 2. Known LMU Session Over value. Only trust this after the player's actual
         // start/finish line crossing.
-        if (scoring.mGamePhase == 8 && !raceFinishAwaitingPlayerCrossing)
+        if (scoring.mGamePhase == (byte)LMUDataReader.GamePhase.SessionOver && !raceFinishAwaitingPlayerCrossing)
         {
             raceFinishAwaitingPlayerCrossing = true;
             Debug.Log("[Race Finish] Session Over detected - waiting for PLAYER finish-line crossing.");
@@ -453,7 +455,7 @@ public class RaceRadioEvents : MonoBehaviour
         if (scoring.mSession < 10 || scoring.mSession > 13)
             return;
 
-        if (scoring.mGamePhase != 8)
+        if (scoring.mGamePhase != (byte)LMUDataReader.GamePhase.SessionOver)
             return;
 
         int playerIdx = FindPlayerIndex(scoring);
@@ -562,7 +564,7 @@ public class RaceRadioEvents : MonoBehaviour
 
         // Do not let a pit/scoring transition create "Incoming Car" after the player finished
         // or after the race phase has become Session Over. Only track the pit state then.
-        if (raceFinishCallSent || player.mFinishStatus == 1 || scoring.mGamePhase == 8)
+        if (raceFinishCallSent || player.mFinishStatus == 1 || scoring.mGamePhase == (byte)LMUDataReader.GamePhase.SessionOver)
         {
             lastPlayerPitState = player.mPitState;
             lastPlayerInPits = player.mInPits != 0;
@@ -1207,7 +1209,7 @@ public class RaceRadioEvents : MonoBehaviour
 
         // A crossing under yellow or with a pit request gives no call, but the next lap is
         // measured from its fuel.
-        if (scoring.mGamePhase != 5 ||
+        if (scoring.mGamePhase != (byte)LMUDataReader.GamePhase.GreenFlag ||
             player.mPitState == 1)
         {
             fuelAtPreviousFinishLine = currentFuel;
@@ -1411,7 +1413,7 @@ public class RaceRadioEvents : MonoBehaviour
 
         bool onTrack =
             scoring.mSession >= 0 &&
-            scoring.mGamePhase == 5 &&
+            scoring.mGamePhase == (byte)LMUDataReader.GamePhase.GreenFlag &&
             TryGetPlayer(out LMUDataReader.VehicleVibeDataFlat player) &&
             !IsVehicleInPitLane(player);
 
