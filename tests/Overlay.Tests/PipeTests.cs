@@ -69,6 +69,8 @@ public sealed class PipeTests : IDisposable
         }
 
         // The overlay restarts; a command sent before the server has seen the drop still arrives.
+        // The closed client's worker may end just after Dispose, so its pipe is given time to close.
+        await Task.Delay(300);
         server.SendCommand("RESET_LAYOUT");
         using var next = Commands();
         await Until(() => commands.Count == 5);
@@ -110,7 +112,7 @@ public sealed class PipeTests : IDisposable
 
             // Malformed JSON drops the connection; the client reconnects to the same server.
             first.SendLatest("{broken");
-            await Task.Delay(100);
+            await Until(() => states.Count == 2);
             await Receive(first, 3);
         }
 
