@@ -300,9 +300,7 @@ public class LMUDataReader : MonoBehaviour
         public byte mElectricBoostMotorState;
 
         // ------------------------------------------------------------
-        // TELEMETRY FIELDS
-        // Added for future AI Renderer / energy / temperature systems.
-        // Existing variables and Gets remain unchanged.
+        // Fields for the AI renderer, energy and temperature systems.
         // ------------------------------------------------------------
 
         /// <summary>
