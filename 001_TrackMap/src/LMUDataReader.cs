@@ -7,8 +7,7 @@ using UnityEngine;
 ///
 /// This script is intentionally feature-expandable:
 /// - Telemetry & Scoring are both enabled
-/// - Existing gets/state variables remain unchanged
-/// - New Telemetry fields are added so the AI Renderer can use them later
+/// - Energy and temperature telemetry fields are read so the AI Renderer can use them later
 /// </summary>
 public class LMUDataReader : MonoBehaviour
 {
